@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace Zalrazo
+{
+    public partial class MainWindow : Window
+    {
+    }
+}
