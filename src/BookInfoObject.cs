@@ -40,6 +40,7 @@ namespace Zalrazo
                 b.parentBookTitle = this.title;
             }
             UpdateChapterCountAndBookCover();
+            SetExpiryBasedOnChildren();
         }
 
         /// <summary>

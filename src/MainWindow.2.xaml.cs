@@ -260,8 +260,6 @@ namespace Zalrazo
             // The new Outpost is stored in application properties so other windows use this same
             // logged-in client.
             Application.Current.Properties["Outpost"] = outpost;
-            string ident = Config.GetValue("CustomRequestHeader");
-            if (!String.IsNullOrEmpty(ident)) client.DefaultRequestHeaders.Add("zalrazo-ident", ident);
 
             var loggedIn = false;
             // Offline, no login is tried and false is returned; the client and Outpost are still
@@ -270,6 +268,9 @@ namespace Zalrazo
             {
                 loggedIn = outpost.Login(cookieContainer, out cookie);
             }
+            // The identity header is made by the login, so it is added after it.
+            string ident = Config.GetValue("CustomRequestHeader");
+            if (!String.IsNullOrEmpty(ident)) client.DefaultRequestHeaders.Add("zalrazo-ident", ident);
             return loggedIn;
         }
 

@@ -147,6 +147,7 @@ namespace Zalrazo
             if (!IsMenuItemsToBeDisplayed.Any())
                 return;
 
+            myMenuItem.Click -= RemoveFromCollectionMenuItem_Click;
             myMenuItem.Click += RemoveFromCollectionMenuItem_Click;
             myMenuItem.Visibility = Visibility.Visible;
         }
