@@ -1,6 +1,5 @@
 using CefSharp;
 using CefSharp.WinForms;
-using Zalrazo.Entity;
 using Zalrazo.Utilities;
 using Newtonsoft.Json;
 using System;

@@ -1,7 +1,5 @@
 using Zalrazo.Enums;
-using Zalrazo.Model;
 using Zalrazo.Utilities;
-using Zalrazo.Utilities.Tokenization;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

@@ -6,8 +6,8 @@ namespace Zalrazo.Utilities
 {
     public static class LocalSystemConnection
     {
-        [DllImport("wininet.dll", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
-        static extern bool InternetGetConnectedState(out ConnectionStates lpdwFlags, long dwReserved);
+        [DllImport("wininet.dll", SetLastError = true)]
+        static extern bool InternetGetConnectedState(out ConnectionStates lpdwFlags, int dwReserved);
 
         public static bool IsConnectedToInternet(out ConnectionStates connectionStates)
         {
