@@ -357,6 +357,19 @@ namespace Zalrazo
         }
 
         /// <summary>
+        /// Maps each collection's name to the distinct ids of its books. Collections with no books
+        /// are left out.
+        /// </summary>
+        private Dictionary<string, List<int>> GetCollectionNameAndBookIds(ZalrazoEntity db)
+        {
+            return (from c in db.Collections
+                    join b in db.CollectionBooks on c.CollectionId equals b.CollectionId
+                    select new { CollectionName = c.CollectionName, BookId = b.BookId }).ToList()
+                    .GroupBy(x => x.CollectionName)
+                    .ToDictionary(g => g.Key, g => g.Select(x => x.BookId).Distinct().ToList());
+        }
+
+        /// <summary>
         /// Chapters that share a ChapterCollectionName are grouped under one parent object with
         /// BookId 0 and the group name as its title. For example, a group of three chapters becomes
         /// one parent with three children, while a group of one becomes a standalone chapter with
@@ -665,12 +678,12 @@ namespace Zalrazo
                                     var latestPackageLibrary =
                                         context.PackageLibraries.Where(p => p.PackageName == packageLibrary.PackageName)
                                             .FirstOrDefault();
-                                    if (!outpost.ExtractPackage(objManifest, objOutpost, true))
+                                    if (!outpost.ExtractPackage(objManifest, objOutpost, true, false))
                                     {
                                         updateHasError = true;
                                     } else
                                     {
-                                        latestPackageLibrary.Version = newVersion.ToString();
+                                        latestPackageLibrary.Version = newVersion.ToString(System.Globalization.CultureInfo.InvariantCulture);
                                         context.Entry(latestPackageLibrary).State = System.Data.Entity.EntityState.Modified;
                                     }
 

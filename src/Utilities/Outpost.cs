@@ -288,7 +288,7 @@ namespace Zalrazo.Utilities
                                 }
                                 else
                                 {
-                                    db2.Version = version.ToString();
+                                    db2.Version = version.ToString(System.Globalization.CultureInfo.InvariantCulture);
                                     db.Entry(db2).State = System.Data.Entity.EntityState.Modified;
                                 }
                             }
