@@ -617,7 +617,7 @@ namespace Zalrazo
             if (_audioPlayer == null)
             {
                 _audioPlayer = new System.Windows.Media.MediaPlayer();
-                _audioPlayer.Open(new Uri(fileUrl));
+                _audioPlayer.Open(new Uri(GetTempFileUrl(fileUrl)));
                 _audioPlayer.Play();
                 _isPlaying = true;
             }

@@ -166,6 +166,10 @@ namespace Zalrazo
             // Log Error URL and ErrorText
 
             Log.Instance.Info($"Web page loaded with error. ErrorCode = {e.ErrorCode.ToString()}, FailedUrl = {e.FailedUrl}");
+
+            // A book link is cancelled by MyRequestHandler and ends here; MainWindow opens it.
+            if (IsLinkToBook(e.FailedUrl))
+                Dispatcher.Invoke(() => DataChanged?.Invoke(e.FailedUrl, EventArgs.Empty));
         }
 
         // Check if error url is a link to a book
