@@ -1,0 +1,54 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading.Tasks;
+using Xunit;
+using Zalrazo.Utilities;
+
+namespace Zalrazo.Tests
+{
+    public class WebTests
+    {
+        static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        [Fact]
+        public void DownloadFileWritesTheBody()
+        {
+            string prefix = "http://127.0.0.1:" + FreePort() + "/";
+            string path = Path.GetTempFileName();
+            using (var listener = new HttpListener())
+            {
+                listener.Prefixes.Add(prefix);
+                listener.Start();
+                Task.Run(() =>
+                {
+                    var context = listener.GetContext();
+                    byte[] body = Encoding.ASCII.GetBytes("PK zip " + context.Request.Url.AbsolutePath);
+                    context.Response.OutputStream.Write(body, 0, body.Length);
+                    context.Response.Close();
+                });
+
+                Assert.True(Web.DownloadFile(new HttpClient(), prefix + "olf/olflib.zip", path));
+            }
+
+            Assert.Equal("PK zip /olf/olflib.zip", File.ReadAllText(path));
+            File.Delete(path);
+        }
+
+        [Fact]
+        public void DownloadFileAnswersFalseWhenNothingAnswers()
+        {
+            Assert.False(Web.DownloadFile(new HttpClient(), "http://127.0.0.1:" + FreePort() + "/olf/olflib.zip", Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".zip")));
+        }
+    }
+}
