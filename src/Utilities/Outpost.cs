@@ -12,7 +12,6 @@ using System.IO;
 using System.Drawing;
 using System.Windows.Media;
 using System.Windows.Controls;
-using Zalrazo.Interfaces;
 using Microsoft.Win32;
 using System.Runtime.InteropServices;
 using Ionic.Zip;
@@ -20,7 +19,6 @@ using Newtonsoft.Json;
 using System.Security.AccessControl;
 using System.Security.Principal;
 using System.Threading;
-using Zalrazo.ViewModels;
 using System.Net;
 using CefSharp;
 using Zalrazo.Properties;
@@ -290,7 +288,7 @@ namespace Zalrazo.Utilities
                                 }
                                 else
                                 {
-                                    db2.Version = version.ToString();
+                                    db2.Version = version.ToString(System.Globalization.CultureInfo.InvariantCulture);
                                     db.Entry(db2).State = System.Data.Entity.EntityState.Modified;
                                 }
                             }
