@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Http;
@@ -19,6 +20,37 @@ namespace Zalrazo.Tests
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
             return port;
+        }
+
+        [Fact]
+        public void LoginGivesTheAnswerAndKeepsTheSessionCookie()
+        {
+            string prefix = "http://127.0.0.1:" + FreePort() + "/";
+            var cookies = new CookieContainer();
+            using (var listener = new HttpListener())
+            {
+                listener.Prefixes.Add(prefix);
+                listener.Start();
+                Task.Run(() =>
+                {
+                    var context = listener.GetContext();
+                    string form = new StreamReader(context.Request.InputStream).ReadToEnd();
+                    context.Response.AppendCookie(new Cookie("other", "1", "/"));
+                    context.Response.AppendCookie(new Cookie("SALTSESS12", "s3ss", "/"));
+                    byte[] body = Encoding.ASCII.GetBytes("{\"user\":{\"_id\":\"42\"},\"form\":\"" + form + "\"}");
+                    context.Response.OutputStream.Write(body, 0, body.Length);
+                    context.Response.Close();
+                });
+
+                string json = Web.Login(new HttpClient(new HttpClientHandler { CookieContainer = cookies }), prefix + "cos/o.x?func=verify",
+                    new Dictionary<string, string> { { "uuid", "m1" } }, cookies, out Cookie cookie);
+
+                Assert.Equal("{\"user\":{\"_id\":\"42\"},\"form\":\"uuid=m1\"}", json);
+                Assert.Equal("SALTSESS12", cookie.Name);
+                Assert.Equal("s3ss", cookie.Value);
+                // A session cookie is given an expiry ahead, so it is kept.
+                Assert.True(cookie.Expires > DateTime.Now.AddYears(9));
+            }
         }
 
         [Fact]
