@@ -39,8 +39,6 @@ namespace XamlAnimatedGif
 
         private static void Load(Image image, Uri uri)
         {
-            if (!uri.IsAbsoluteUri)
-                uri = new Uri(new Uri("pack://application:,,,/"), uri);
             var decoder = new GifBitmapDecoder(uri, BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
             var animator = new Animator(image, decoder);
             image.SetValue(AnimatorProperty, animator);
