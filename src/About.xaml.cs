@@ -38,11 +38,10 @@ namespace Zalrazo
 
             // Set the Dev or Live stamp
             var isDev = Config.GetValue("CurrentDomainUrl") == Config.GetValue("DevDomainUrl");
-            // The stamp appears only when the current domain equals the dev domain. Otherwise the
-            // label is left empty.
+            // The stamp follows the user id only when the current domain equals the dev domain.
             string domainStamp = isDev ? " (dev)" : "";
 
-            LoginUserId.Content = domainStamp;
+            LoginUserId.Content = Config.GetValue("LoginUserId") + domainStamp;
         }
 
         public string AssemblyTitle

@@ -595,7 +595,7 @@ namespace Zalrazo
         /// <param name="failedUrl"></param>
         private void PlayVideo(string failedUrl)
         {
-            string videoUrl = _bookUrl.Replace(@"\browse.html", "") + @"\OEBPS\" + failedUrl.Replace("video://", "").Replace("/", "\\");
+            string videoUrl = _bookUrl.Split('#')[0].Replace(@"\browse.html", "") + @"\OEBPS\" + failedUrl.Replace("video://", "").Replace("/", "\\");
 
             Dispatcher.Invoke(new Action(() =>
             {
@@ -611,7 +611,7 @@ namespace Zalrazo
         /// <param name="failedUrl"></param>
         private void PlayAudio(string failedUrl)
         {
-            string url = _bookUrl.Replace(@"\browse.html", "") + @"\OEBPS\" + failedUrl.Replace("audio://", "").Replace("/", "\\");
+            string url = _bookUrl.Split('#')[0].Replace(@"\browse.html", "") + @"\OEBPS\" + failedUrl.Replace("audio://", "").Replace("/", "\\");
             string fileUrl = url;
 
             if (_audioPlayer == null)

@@ -110,7 +110,7 @@ namespace Zalrazo
                 // cover style.
                 var result = currentCategoryOrderedBooks.Where(
                         b => (hasDownloaded && b.CloudDoneVisibility == Visibility.Visible && b.CloudDoneIcon == @"Images\cloudDone.png") ||
-                        (hasDownloadedable && b.CloudDoneVisibility == Visibility.Hidden && b.ImageStyle != Application.Current.Resources["BookCoverExpired"] as Style) ||
+                        (hasDownloadedable && b.CloudDoneVisibility == Visibility.Hidden && b.ImageStyle != Application.Current.Resources["BookCoverExpired"] as Style && b.ImageStyle != Application.Current.Resources["BookCoverExpiredListView"] as Style) ||
                         (hasUpdatable && b.CloudDoneVisibility == Visibility.Visible && b.CloudDoneIcon == @"Images\cloudPending.png"))
                     .ToList();
 
@@ -405,9 +405,10 @@ namespace Zalrazo
                         b.UpdateDate = DateTime.Now;
                         db.Entry(b).State = EntityState.Modified;
 
-                        // The cloud icon is updated only in the group's own list. The changes are
-                        // saved together after the loop.
-                        SetCloudIconVisibility(DictBooksWithChaptersList[chapterCollectionName],
+                        // The cloud icon is updated only in the group's own list, when it has been
+                        // opened. The changes are saved together after the loop.
+                        if (DictBooksWithChaptersList.ContainsKey(chapterCollectionName))
+                            SetCloudIconVisibility(DictBooksWithChaptersList[chapterCollectionName],
                                                     b.BookId, Visibility.Hidden);
                     }
 

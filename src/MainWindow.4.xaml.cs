@@ -171,10 +171,8 @@ namespace Zalrazo
                                 Directory.Delete(extractedFolder, true);
                             }
                             chapter.EbaTitle = null;
-                            // This indexer throws KeyNotFoundException when chapterCollectionName
-                            // has no entry in DictBooksWithChaptersList; the catch below then logs
-                            // it, and no changes are saved.
-                            SetCloudIconVisibility(DictBooksWithChaptersList[chapterCollectionName], chapter.BookId,
+                            if (DictBooksWithChaptersList.ContainsKey(chapterCollectionName))
+                                SetCloudIconVisibility(DictBooksWithChaptersList[chapterCollectionName], chapter.BookId,
                                                    System.Windows.Visibility.Hidden);
                         }
                         chapter.Archived = archived;

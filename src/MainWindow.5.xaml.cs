@@ -302,7 +302,7 @@ namespace Zalrazo
         {
             if (isDelete)
             {
-                RemoveFromCollectionInBooksLists(collectionName, bookId, isBookChapters, isOneChapter);
+                RemoveFromCollectionInBooksLists(collectionName, bookId, bookTitle, isBookChapters, isOneChapter);
                 return;
             }
 
@@ -436,12 +436,12 @@ namespace Zalrazo
             DictBooksList[collectionName].Add(bookObject);
         }
 
-        private void RemoveFromCollectionInBooksLists(string collectionName, int bookId, bool isBookChapters, bool isOneChapter)
+        private void RemoveFromCollectionInBooksLists(string collectionName, int bookId, string bookTitle, bool isBookChapters, bool isOneChapter)
         {
             BookInfoObject bookObject;
             if (isBookChapters || isOneChapter)
             {
-                var chapterCollectionName = _CurrentChapterTitle;
+                var chapterCollectionName = isOneChapter ? _CurrentChapterTitle : bookTitle;
                 bookObject = DictBooksList[collectionName].Where(b => b.BookId == 0 && b.Title == chapterCollectionName).FirstOrDefault();
                 if (bookObject == null)
                     bookObject = DictBooksList[collectionName].Where(b => b.BookId == bookId).FirstOrDefault();

@@ -53,9 +53,9 @@ namespace Zalrazo
                 {
                     if (isBookChapters)
                     {
-                        // Chapters already linked under chapterCollectionName are skipped, so only
+                        // Chapters already linked to the target collection are skipped, so only
                         // the missing ones are added.
-                        var existingChapterIds = db.CollectionBooks.Where(b => b.CollectionName == chapterCollectionName).Select(b => b.BookId).ToList();
+                        var existingChapterIds = db.CollectionBooks.Where(b => b.CollectionName == collectionName).Select(b => b.BookId).ToList();
                         var newChapterIds =
                             db.Books.Where(b => !String.IsNullOrEmpty(b.ChapterCollectionName) && b.ChapterCollectionName == chapterCollectionName && !existingChapterIds.Contains(b.BookId))
                                     .OrderBy(b => b.BookId)
@@ -103,7 +103,8 @@ namespace Zalrazo
                 ChapterCount = bookObject.ChapterCount,
                 ChapterUivisibility = bookObject.ChapterUivisibility,
                 DownloadProgress = bookObject.DownloadProgress,
-                DownloadIconVisibility = bookObject.DownloadIconVisibility
+                DownloadIconVisibility = bookObject.DownloadIconVisibility,
+                ExpiredTextVisibility = bookObject.ExpiredTextVisibility
             };
             foreach (var child in bookObject.Children)
             {

@@ -150,7 +150,7 @@ namespace Zalrazo
             ObservableCollection<BookInfoObject> resultsInOC = bookList;
             if (!_options.ShowExpiredBooks)
             {
-                List<BookInfoObject> filteredLstT = resultsInOC.Where(b => b.ImageStyle != Application.Current.Resources["BookCoverExpired"] as Style).ToList();
+                List<BookInfoObject> filteredLstT = resultsInOC.Where(b => b.ImageStyle != Application.Current.Resources["BookCoverExpired"] as Style && b.ImageStyle != Application.Current.Resources["BookCoverExpiredListView"] as Style).ToList();
                 resultsInOC = new ObservableCollection<BookInfoObject>(filteredLstT);
             }
 
@@ -383,7 +383,7 @@ namespace Zalrazo
 
             UpdateIcon.IsEnabled = true;
             string mybooksLink = domainUrl + "/mybooks?output=json";
-            UpdateBooksAndOutpostInTheBackground(client, mybooksLink);
+            UpdateBooksAndOutpostInTheBackground(client, mybooksLink, false);
         }
 
         private void EnableAutomaticUpdateMenuItem_Click(object sender, RoutedEventArgs e)

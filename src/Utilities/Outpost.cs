@@ -1343,7 +1343,7 @@ namespace Zalrazo.Utilities
                 else
                 {
                     if (!string.IsNullOrEmpty(tempBook.Publisher) && bookInDb.Publisher != tempBook.Publisher) bookInDb.Publisher = tempBook.Publisher;
-                    else if (!string.IsNullOrEmpty(tempBook.Publisher) && string.IsNullOrEmpty(tempBook.Publisher)) tempBook.Publisher = bookInDb.Publisher;
+                    else if (!string.IsNullOrEmpty(bookInDb.Publisher) && string.IsNullOrEmpty(tempBook.Publisher)) tempBook.Publisher = bookInDb.Publisher;
 
                     // update book in DB, need to keep its creation date though
                     tempBook.CreateDate = bookInDb.CreateDate;
