@@ -13,12 +13,16 @@ namespace Zalrazo.Utilities
         {
             byte[] encryptedBytes = null;
 
-            // Set your salt here, change it to meet your flavor:
-            // The salt bytes must be at least 8 bytes.
-            var saltBytes = new byte[] { 0, 0, 0, 0, 0, 0, 0, 0 };
+            // Each encryption takes a new random salt, written after an 8-byte header where
+            // AES_Decrypt reads it back.
+            var saltBytes = new byte[8];
+            using (var random = RandomNumberGenerator.Create())
+                random.GetBytes(saltBytes);
 
             using (MemoryStream ms = new MemoryStream())
             {
+                ms.Write(Encoding.ASCII.GetBytes("Salted__"), 0, 8);
+                ms.Write(saltBytes, 0, 8);
                 using (RijndaelManaged AES = new RijndaelManaged())
                 {
                     AES.KeySize = 256;
@@ -57,12 +61,12 @@ namespace Zalrazo.Utilities
                     AES.KeySize = 256;
                     AES.BlockSize = 128;
 
-                    var key = new Rfc2898DeriveBytes(passwordBytes, saltBytes, 100);
+                    var key = new Rfc2898DeriveBytes(passwordBytes, saltBytes, 1000);
                     AES.Key = key.GetBytes(AES.KeySize / 8);
                     AES.IV = key.GetBytes(AES.BlockSize / 8);
 
                     AES.Mode = CipherMode.CBC;
-                    AES.Padding = PaddingMode.None;
+                    AES.Padding = PaddingMode.PKCS7;
 
                     using (var cs = new CryptoStream(ms, AES.CreateDecryptor(), CryptoStreamMode.Write))
                     {
@@ -127,6 +131,7 @@ namespace Zalrazo.Utilities
             // Get the bytes of the string
             byte[] bytesToBeDecrypted = Convert.FromBase64String(input);
             byte[] passwordBytes = Encoding.UTF8.GetBytes(password);
+            passwordBytes = SHA256.Create().ComputeHash(passwordBytes);
 
             byte[] bytesDecrypted = AES_Decrypt(bytesToBeDecrypted, passwordBytes);
 

@@ -40,7 +40,7 @@ namespace Zalrazo.Utilities
                                     string log = "Script on " + database + " db = " + script + "; Exception = " + e;
                                     Log.Instance.Error(e, log);
                                     transaction.Rollback();
-                                    break;
+                                    return;
                                 }
                             }
 

@@ -42,8 +42,8 @@ namespace Zalrazo.Utilities
                         // valid results will be here..
                         string[] results = startupPath.Split(new[] { '\"' });
 
-                        // set by default the first index , then we will validate and apply if there is another result...
-                        string executableApplication = results.Length == 1 ? results[0] : results[1];
+                        // set by default the first index without its arguments, then we will validate and apply if there is another result...
+                        string executableApplication = results.Length == 1 ? results[0].Split(new[] { " %" }, StringSplitOptions.None)[0] : results[1];
 
                         // if the executable application is notepad let's remove the %1 that is for the file..
                         if (executableApplication.ToLower().Contains("notepad.exe") && executableApplication.Contains(" %1"))
@@ -349,7 +349,7 @@ namespace Zalrazo.Utilities
             }
             else if (Keys[0] == key)
             {
-                Position = 0; // Reset to first key.
+                Position = Position == 1 ? 1 : 0; // Reset to first key; a third Up after Up, Up keeps two matched.
             }
             else
             {

@@ -36,7 +36,6 @@ namespace Zalrazo.Utilities
         {
             string sourcePath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\" + Config.GetValue("AppFolderName");
             var dir = new DirectoryInfo(sourcePath);
-            var folderTreeXml = new XDocument(GetDirectoryXml(dir));
 
             #region Create Log Directory just to make sure log directory exists
             string logPath = sourcePath + "\\Log";
@@ -47,6 +46,7 @@ namespace Zalrazo.Utilities
                 Directory.CreateDirectory(logPath);
             #endregion
 
+            var folderTreeXml = new XDocument(GetDirectoryXml(dir));
             Instance.Info("Latest directories structure (in XML format):" + Environment.NewLine + folderTreeXml.ToString(SaveOptions.DisableFormatting));
         }
 

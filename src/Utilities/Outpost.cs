@@ -160,7 +160,7 @@ namespace Zalrazo.Utilities
                             var message = "SQL error. SQL = " + sql + "; Exception = " + ex;
                             Log.Instance.Error(ex, message);
                             dbtransaction.Rollback();
-                            break;
+                            return;
                         }
                     }
 
@@ -275,12 +275,12 @@ namespace Zalrazo.Utilities
                             {
                                 var packageLibrary = update.Item1;
                                 var version = update.Item2;
-                                var extractPath = update.Item3;
-                                var zipPath = update.Item4;
+                                var zipPath = update.Item3;
+                                var extractPath = update.Item4;
 
                                 var db2 = db.PackageLibraries.Where(p => p.PackageName == packageLibrary.PackageName).FirstOrDefault();
 
-                                var unzipSuccessful = ExtractPackage(zipPath, extractPath, true, false, deleteExtractPath);
+                                var unzipSuccessful = ExtractPackage(extractPath, zipPath, true, false, deleteExtractPath);
                                 if (!unzipSuccessful)
                                 {
                                     hasFailure = true;
@@ -743,7 +743,6 @@ namespace Zalrazo.Utilities
                             {
                                 Log.Instance.Error(ex, "Exception in the for loop of GetDataFromMyBooks() in Outpost.cs in Utilities. bookId = " + bookId);
 
-                                bookIdsFoundInJson.Remove(bookId);
                                 if (pendingBookIds.Contains(bookId)) pendingBookIds.Remove(bookId);
                                 continue;
                             }
@@ -993,7 +992,6 @@ namespace Zalrazo.Utilities
 
                                 Log.Instance.Error(ex, "Exception in the for loop of GetDataFromMyBooks() in Outpost.cs in Utilities. bookId = " + bookId);
 
-                                bookIdsFoundInJson.Remove(bookId);
                                 if (pendingBookIds.Contains(bookId)) pendingBookIds.Remove(bookId);
                                 continue;
                             }
@@ -1589,7 +1587,7 @@ namespace Zalrazo.Utilities
 
                     if (!Directory.Exists(sameEbaTitlePath)) Directory.CreateDirectory(sameEbaTitlePath);
 
-                    Web.DownloadFile(_client, urlGetBookDownloadFile, sameFilePath);
+                    Web.DownloadFile(_client, urlGetDownloadFile, sameFilePath);
 
                     Log.Instance.Info("same.txt is downloaded successfully.");
 

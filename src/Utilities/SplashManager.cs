@@ -41,7 +41,11 @@ namespace Zalrazo.Utilities
 
         public static void CloseSplash()
         {
-            System.Windows.Input.Mouse.OverrideCursor = System.Windows.Input.Cursors.Arrow;
+            System.Windows.Input.Mouse.OverrideCursor = null;
+
+            // The splash thread may not have made the splash yet; wait for it so that it is closed.
+            while (splash == null && splashThread != null && splashThread.IsAlive)
+                System.Threading.Thread.Sleep(10);
 
             if (splash != null)
             {

@@ -185,7 +185,7 @@ namespace Zalrazo.Utilities
                                 {
                                     bookObject.DownloadProgress = 50;
                                 }
-                                else
+                                else if (totalBytes != null)
                                 {
                                     double progressInPercentage = ((double)totalRead / totalBytes.Value) * 50;
                                     bookObject.DownloadProgress = Convert.ToInt32(progressInPercentage);
@@ -235,6 +235,7 @@ namespace Zalrazo.Utilities
             headerResponse.EnsureSuccessStatusCode();
             var headerResponseHeaders = headerResponse.Content.Headers;
             var totalBytes = headerResponseHeaders.ContentLength;
+            headerResponse.Dispose();
 
             // The buffer is sized ahead of time from Content-Length. A missing length converts to
             // 0.
@@ -251,11 +252,14 @@ namespace Zalrazo.Utilities
 
             // Each attempt sends a Range request that starts at the bytes already buffered, so a
             // failed attempt resumes where it stopped. Exceptions are swallowed and the loop tries
-            // again until the download completes or is cancelled.
+            // again until the download completes, or is cancelled as above when an attempt fails
+            // without reading anything.
             while (true)
             {
                 if (ct.IsCancellationRequested)
                     return new byte[0];
+
+                long bufferedBeforeAttempt = outputStream.Length;
 
                 try
                 {
@@ -312,7 +316,10 @@ namespace Zalrazo.Utilities
                     }
                 }
                 catch (Exception)
-                { }
+                {
+                    if (outputStream.Length == bufferedBeforeAttempt)
+                        ct.Cancel();
+                }
             }
         }
 
@@ -323,9 +330,8 @@ namespace Zalrazo.Utilities
                 using (HttpResponseMessage response = client.GetAsync(url).Result)
                 using (HttpContent content = response.Content)
                 {
+                    response.EnsureSuccessStatusCode();
                     var buffer = content.ReadAsByteArrayAsync().Result;
-                    // The status code is not checked here, so an error page body is still written
-                    // to path and true is returned.
                     File.WriteAllBytes(path, buffer);
                 }
 
