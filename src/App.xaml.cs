@@ -138,7 +138,8 @@ namespace Zalrazo
             // This acts only when the PseTemp folder exists.
             if (Directory.Exists(appDataTempPath))
             {
-                Directory.Delete(appDataInteraktifPath, true);
+                if (Directory.Exists(appDataInteraktifPath))
+                    Directory.Delete(appDataInteraktifPath, true);
                 Directory.Move(appDataTempPath, appDataInteraktifPath);
 
                 Application.Current.Properties["IsFromReaderToInteraktif"] = "1";

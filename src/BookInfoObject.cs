@@ -50,12 +50,15 @@ namespace Zalrazo
         /// </summary>
         private void UpdateChapterCountAndBookCover()
         {
-            // FirstOrDefault gives null when there are no chapters, so the next line throws on an
-            // empty Children.
+            // FirstOrDefault gives null when there are no chapters; the book then keeps its own
+            // cover and sequence.
             BookInfoObject firstChapter = Children.OrderBy(b => b.CollectionSequence).ThenBy(b => b.Title).FirstOrDefault();
 
-            SourceImage = firstChapter.SourceImage;
-            CollectionSequence = firstChapter.CollectionSequence;
+            if (firstChapter != null)
+            {
+                SourceImage = firstChapter.SourceImage;
+                CollectionSequence = firstChapter.CollectionSequence;
+            }
             // Counted at Initialize time only; chapters added or removed later do not change it.
             ChapterCount = Children.Count;
         }
@@ -492,11 +495,9 @@ namespace Zalrazo
             {
                 return this.publisher;
             }
-            // Equals is called on the current value, so the field must stay non-null; it starts as
-            // an empty string and setting it to null once makes the next set throw.
             set
             {
-                if (!this.publisher.Equals(value))
+                if (this.publisher != value)
                 {
                     this.publisher = value;
                     this.NotifyPropertyChanged("Publisher");

@@ -104,7 +104,7 @@ namespace Zalrazo
                     {
                         Book book = zalrazo.Books.Where(b => b.BookId == currentlyViewingBookId).FirstOrDefault();
                         if (book != null)
-                            bookTitle = book.Title.Replace(" ", "%20");
+                            bookTitle = Uri.EscapeDataString(book.Title);
                     }
 
                     // generate bookmark url

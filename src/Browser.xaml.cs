@@ -44,6 +44,8 @@ namespace Zalrazo
 
         private bool _isPlaying;
 
+        private string _audioUrl;
+
         private bool _hasOlf = false;
 
         private bool _isBook = false;
@@ -233,7 +235,7 @@ namespace Zalrazo
                 var zalrazoOptions = Config.GetValue("ZalrazoOptions").Replace("\"default_language\"", jsonProperty);
 
                 var uuid = Config.GetValue("uuid");
-                var appVer = Environment.OSVersion.ToString();
+                var appVer = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString();
                 var bookVer = Config.GetValue("BookVersion");
 
                 jsonProperty = "\"app\":{\"uuid\":\"" + uuid + "\",\"ver\":\"" + appVer + "\"},\"book\":{\"ver\":\"" + bookVer + "\"},\"user\":";
@@ -269,13 +271,16 @@ namespace Zalrazo
         private void InitializeBrowser(string url)
         {
             var browserSettings = new BrowserSettings();
-            browserSettings.FileAccessFromFileUrls = CefState.Enabled;
-            browserSettings.UniversalAccessFromFileUrls = CefState.Enabled;
-            browserSettings.WebSecurity = CefState.Disabled;
+            var requestCookie = url.Contains("OEBPS");
+            // Only a book or its popup, loaded from local files, reads its sibling files and
+            // reaches server_path from a file URL; remote pages keep the same-origin policy.
+            var isLocalBook = _isBook || requestCookie;
+            browserSettings.FileAccessFromFileUrls = isLocalBook ? CefState.Enabled : CefState.Disabled;
+            browserSettings.UniversalAccessFromFileUrls = isLocalBook ? CefState.Enabled : CefState.Disabled;
+            browserSettings.WebSecurity = CefState.Enabled;
             browserSettings.Plugins = CefState.Enabled;
 
             var factory = new MyResourceHandlerFactory(null);
-            var requestCookie = url.Contains("OEBPS");
 
             if (!_isBook && !requestCookie)
             {
@@ -410,9 +415,9 @@ namespace Zalrazo
                             _bookUrl = bookUrl;
                             browser.Load(_bookUrl);
                         }
-                        catch (Exception)
+                        catch (Exception ex)
                         {
-
+                            Log.Instance.Error(ex, "Exception at ChromeBrowser_LoadError() of Browser.xaml.cs. Url = " + e.FailedUrl);
                         }
                     }
                     break;
@@ -448,8 +453,8 @@ namespace Zalrazo
                 delimeter = new string[] { "&" };
                 string[] urlParam2 = urlParam[1].Split(delimeter, StringSplitOptions.None);
 
-                int bookId = Convert.ToInt32(urlParam2[0].Replace("bookid=", ""));
-                string bookPage = urlParam2[1].Replace("page=", "#");
+                int bookId = Convert.ToInt32(urlParam2.First(p => p.StartsWith("bookid=")).Replace("bookid=", ""));
+                string bookPage = urlParam2.First(p => p.StartsWith("page=")).Replace("page=", "#");
 
                 using (var context = new ZalrazoEntity(Config.GetValue("EntityName")))
                 {
@@ -614,8 +619,13 @@ namespace Zalrazo
             string url = _bookUrl.Split('#')[0].Replace(@"\browse.html", "") + @"\OEBPS\" + failedUrl.Replace("audio://", "").Replace("/", "\\");
             string fileUrl = url;
 
+            // Another audio link replaces the clip that is loaded.
+            if (_audioPlayer != null && url != _audioUrl)
+                CloseAudioPlayer();
+
             if (_audioPlayer == null)
             {
+                _audioUrl = url;
                 _audioPlayer = new System.Windows.Media.MediaPlayer();
                 _audioPlayer.Open(new Uri(GetTempFileUrl(fileUrl)));
                 _audioPlayer.Play();

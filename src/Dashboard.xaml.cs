@@ -135,10 +135,12 @@ namespace Zalrazo
         private void InitializeBrowser(string url)
         {
             var browserSettings = new BrowserSettings();
-            //Disable WebSecurity
-            browserSettings.FileAccessFromFileUrls = CefState.Enabled;
-            browserSettings.UniversalAccessFromFileUrls = CefState.Enabled;
-            browserSettings.WebSecurity = CefState.Disabled;
+            // Only the local OLF dashboard reads its own and the OLF book's files and reaches
+            // server_path from a file URL; a remote page keeps the same-origin policy.
+            var isLocalPage = Uri.TryCreate(url, UriKind.Absolute, out Uri uri) && uri.IsFile;
+            browserSettings.FileAccessFromFileUrls = isLocalPage ? CefState.Enabled : CefState.Disabled;
+            browserSettings.UniversalAccessFromFileUrls = isLocalPage ? CefState.Enabled : CefState.Disabled;
+            browserSettings.WebSecurity = CefState.Enabled;
             browserSettings.Plugins = CefState.Enabled;
 
             var resourceHandlerFactory = new MyResourceHandlerFactory(null);

@@ -57,8 +57,10 @@ namespace Zalrazo
                 DataChanged?.Invoke(book, new EventArgs());
                 ArchivedBooks.RemoveAt(selectedIndex);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Log.Instance.Error(ex, "Exception at RemoveFromArchiveMenuItem_Click() of ManageBooks.xaml.cs.");
+                MessageBox.Show("Gagal mengeluarkan buku dari arsip. Coba lagi nanti.");
             }
         }
     }

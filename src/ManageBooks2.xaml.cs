@@ -97,6 +97,8 @@ namespace Zalrazo
                             b.UpdateDate = DateTime.Now;
                             ZalrazoCtx.Entry(b).State = System.Data.Entity.EntityState.Modified;
                         }
+                        // Saved before listeners hear of it and the chapters leave the view.
+                        ZalrazoCtx.SaveChanges();
 
                         foreach (ArchivedBookObject b in childrenBookToBeUnarchived)
                         {
@@ -116,6 +118,7 @@ namespace Zalrazo
                         bookInDB.Archived = false;
                         bookInDB.UpdateDate = DateTime.Now;
                         ZalrazoCtx.Entry(bookInDB).State = System.Data.Entity.EntityState.Modified;
+                        ZalrazoCtx.SaveChanges();
 
                         DataChanged?.Invoke(normalBookToBeUnarchived, new EventArgs());
                         ArchivedBooks.Remove(normalBookToBeUnarchived);
@@ -127,6 +130,7 @@ namespace Zalrazo
             catch (Exception ex)
             {
                 Log.Instance.Error(ex, "Exception at " + MethodBase.GetCurrentMethod().Name + "() of ManageBooks2.xaml.cs.");
+                MessageBox.Show("Gagal mengeluarkan buku dari arsip. Coba lagi nanti.");
             }
         }
     }

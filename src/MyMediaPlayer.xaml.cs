@@ -17,6 +17,7 @@ namespace Zalrazo
         private bool userIsDraggingSlider = false;
         string tempFolderPath = string.Empty;
         string tempFilePath = string.Empty;
+        DispatcherTimer timer;
 
         public MyMediaPlayer(string mediaUrl)
         {
@@ -27,7 +28,7 @@ namespace Zalrazo
             mePlayer.Source = new Uri(decryptedMediaUrl);
 
             // Create a timer that will update the counters and the time slider
-            DispatcherTimer timer = new DispatcherTimer();
+            timer = new DispatcherTimer();
             timer.Interval = TimeSpan.FromSeconds(1);
             timer.Tick += timer_Tick;
             timer.Start();
@@ -157,6 +158,7 @@ namespace Zalrazo
 
         private void MyMediaPlayer_Closing(object sender, System.ComponentModel.CancelEventArgs e)
         {
+            timer.Stop();
             mePlayer.Close();
 
             // Delete temporary folder

@@ -50,6 +50,7 @@ namespace Zalrazo
     private void LoadOptions()
     {
       _options = UserSettingsManager.GetUserSettings();
+      _defaultOptions = JsonConvert.DeserializeObject<OptionsViewModel>(JsonConvert.SerializeObject(_options));
     }
 
     private void CancelButton_Click(object sender, RoutedEventArgs e)
@@ -67,8 +68,8 @@ namespace Zalrazo
     }
 
     /// <summary>
-    /// A save error is logged and swallowed. OptionsChanged is then not raised, but OK still closes
-    /// the window.
+    /// A save error is logged and shown to the user. OptionsChanged is then not raised, but OK still
+    /// closes the window.
     /// </summary>
     private void SaveOptions()
     {
@@ -83,6 +84,7 @@ namespace Zalrazo
       {
         string msg = "Exception at SaveOptions() of Options.xaml.cs.";
         Log.Instance.Error(exc, msg);
+        MessageBox.Show("Gagal menyimpan pengaturan. Coba lagi nanti.");
       }
     }
 
