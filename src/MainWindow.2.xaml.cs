@@ -386,9 +386,9 @@ namespace Zalrazo
 
                             AllBooksList.Add(bookObject);
 
-                            // bookWithChapters is created here with Bookmarked left unset, so a
-                            // single chapter is added to MyBooksList only when it is preview-only.
-                            if (!isPreviewOnly && !bookWithChapters.Bookmarked) continue;
+                            // A single chapter is added to MyBooksList when it is preview-only or
+                            // bookmarked.
+                            if (!isPreviewOnly && !book.Bookmarked) continue;
                             MyBooksList.Add(bookObject);
                         }
                         else
@@ -464,7 +464,7 @@ namespace Zalrazo
 
                             AllBooksList.Add(bookObject);
 
-                            if (!isPreviewOnly && !bookWithChapters.Bookmarked) continue;
+                            if (!isPreviewOnly && !book.Bookmarked) continue;
                             MyBooksList.Add(bookObject);
                         }
                         else

@@ -135,8 +135,8 @@ namespace Zalrazo
             }
 
             Log.Instance.Info("Searching with keyword: " + SearchBox.Text);
-            // Only the book title is lowercased. Child titles are compared as ChildrenTitles
-            // returns them, so a chapter title with capitals may not match.
+            // The search text is lowercased to match the lowercased book title and the
+            // lowercased chapter titles that ChildrenTitles returns.
             var searchText = SearchBox.Text.ToLower();
             FilteredCurrentBooksList = new ObservableCollection<BookInfoObject>(
                 statusFilteredBooks.Where(b =>
@@ -558,10 +558,10 @@ namespace Zalrazo
                     ? GetBookObjectByTitle(bookTitle)
                     : GetBookObjectById(bookId);
 
-                // Reached for both groups and single books. isChapter is true whenever the
-                // selected object has a non-empty title.
+                // Reached for both groups and single books. isChapter is true for a lone chapter
+                // shown on its own and for any book picked inside an opened chapter list.
                 var chapterCollectionName = selectedObject.Title;
-                var isChapter = !string.IsNullOrEmpty(chapterCollectionName);
+                var isChapter = selectedObject.IsChapter || _CurrentBooksListKey == _ChaptersListKey;
                 if (isBookChapters)
                 {
                     // Looked up in CurrentBooksList, so the group must be present in the list on
@@ -748,8 +748,8 @@ namespace Zalrazo
 
         private void AddBookToAllBooksLists(int bookId, ZalrazoEntity db, BookInfoObject bookObject)
         {
-            // Only chapters are added to My Books on this path.
-            if (bookObject.IsChapter && !MyBooksList.Contains(bookObject)) MyBooksList.Add(bookObject);
+            // Only a downloaded book goes back to My Books on this path.
+            if (bookObject.CloudDoneVisibility == Visibility.Visible && !MyBooksList.Contains(bookObject)) MyBooksList.Add(bookObject);
             if (!AllBooksList.Contains(bookObject)) AllBooksList.Add(bookObject);
             var userCollectionNames = db.CollectionBooks.Where(c => c.BookId == bookId)
                                .Select(c => c.CollectionName)

@@ -403,9 +403,6 @@ namespace Zalrazo
             }
         }
 
-        /// <summary>
-        /// Unlike the other menu handlers, this one discards exceptions without logging them.
-        /// </summary>
         private void BookmarkMenuItem_Click(object sender, System.Windows.RoutedEventArgs e)
         {
             try
@@ -417,14 +414,15 @@ namespace Zalrazo
                 _clickedBook = GetBookObjectById(bookId);
                 ToggleBookmark(bookmarked: true);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Log.Instance.Error(ex, "Exception at BookmarkMenuItem_Click() of MainWindows.xaml.cs.");
             }
         }
 
         /// <summary>
         /// Uses _clickedBook, so the caller must set it first. The database is updated before the
-        /// lists, and bookmarking adds the entry without checking whether it is already present.
+        /// lists, and bookmarking adds the entry to search results that do not hold it yet.
         /// </summary>
         private void ToggleBookmark(bool bookmarked)
         {
@@ -445,7 +443,7 @@ namespace Zalrazo
                     if (bookmarked)
                     {
                         MyBooksList.Add(_clickedBook);
-                        if (FilteredCurrentBooksList != null) FilteredCurrentBooksList.Add(_clickedBook);
+                        if (FilteredCurrentBooksList != null && !FilteredCurrentBooksList.Contains(_clickedBook)) FilteredCurrentBooksList.Add(_clickedBook);
                     }
                     else
                     {

@@ -528,9 +528,9 @@ namespace Zalrazo
                 _downloadJobs.Remove(bookId);
 
                 // A positive "Page" setting means the book was requested at a specific page, so
-                // the book is opened, or downloaded again, right after the job is removed. Any
+                // a completed download opens the book right after the job is removed. Any
                 // exception, including a missing _downloadJobs entry, is only logged.
-                if (!String.IsNullOrEmpty(Config.GetValue("Page")))
+                if (isDownloadCompleted && !String.IsNullOrEmpty(Config.GetValue("Page")))
                 {
                     var pageInt = Convert.ToInt32(Config.GetValue("Page"));
                     if (pageInt > 0)
@@ -627,9 +627,9 @@ namespace Zalrazo
                 if (!(!String.IsNullOrEmpty(book.EbaTitle) && !String.IsNullOrEmpty(book.PreviewDir) && !book.HasNewerVersionToDownload))
                 {
                     // isOnline is read from the UI thread's last IsOnline() check. It is not
-                    // refreshed here, so even the extract-only path fails when that check was
-                    // negative.
-                    if (!isOnline)
+                    // refreshed here. An extract-only job installs a local package and needs no
+                    // connection.
+                    if (!isOnline && !isExtractOnly)
                     {
                         e.Result = result;
                         return;
@@ -672,7 +672,7 @@ namespace Zalrazo
                     var bookIndex = bookFolder + @"\browse.html";
                     // The database says the book is present, but the files may have been deleted.
                     // A missing folder or a missing browse.html causes a reinstall or a
-                    // redownload. The database row is not updated afterwards.
+                    // redownload, and the database row then takes the new folder names.
                     if (!Directory.Exists(bookFolder) || !File.Exists(bookIndex)) // Directory doesn't exist, redownload them
                     {
                         if (isExtractOnly)
@@ -688,6 +688,12 @@ namespace Zalrazo
                             e.Result = result;
                             return;
                         }
+                        book.EbaTitle = eBaTitle;
+                        book.PreviewDir = previewDir;
+                        if (version > 0) book.Version = version;
+                        book.UpdateDate = DateTime.Now;
+                        db.Entry(book).State = EntityState.Modified;
+                        db.SaveChanges();
                     }
                 }
                 _bookUrl = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\" + appFolderName + @"\" + siteName + @"\ebatitle\" + eBaTitle + @"\" + previewDir + @"\browse.html";
@@ -716,7 +722,17 @@ namespace Zalrazo
 
         private void bg_RunWorkerCompleted(object sender, System.ComponentModel.RunWorkerCompletedEventArgs e)
         {
-            var taskResult = e.Result as Tuple<CancellationTokenSource, BookInfoObject, string, bool>;
+            // A worker that threw has no result to read. Its job, found by the worker, then takes
+            // the failed path below; a job that a cancel has already removed needs nothing more.
+            var failedJob = e.Error == null ? null : _downloadJobs.Values.FirstOrDefault(j => j.Item1 == sender);
+            if (e.Error != null)
+            {
+                Log.Instance.Error(e.Error, "Exception at bg_DoWork() of MainWindows.xaml.cs.");
+                if (failedJob == null) return;
+            }
+            var taskResult = failedJob != null
+                ? new Tuple<CancellationTokenSource, BookInfoObject, string, bool>(failedJob.Item2, failedJob.Item3, "failed", false)
+                : e.Result as Tuple<CancellationTokenSource, BookInfoObject, string, bool>;
             CancellationTokenSource cts = taskResult.Item1;
             BookInfoObject bookObject = taskResult.Item2;
             var taskResultStatus = taskResult.Item3;

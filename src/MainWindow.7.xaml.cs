@@ -362,14 +362,17 @@ namespace Zalrazo
 					display.TextColor = "#FFFFFF";
 			}
 
-			//Unselect 'All books' menu
+			//Unselect 'All books' menu and the menu highlighted before
 			(AllBooksMenu.Header as TextBlock).Foreground = new SolidColorBrush(Colors.White);
+			if (_highlightedMenuItem != null)
+				(_highlightedMenuItem.Header as TextBlock).Foreground = new SolidColorBrush(Colors.White);
 
 			if (hasCollectionName) return;
 
 			//Change header color
 			var color = (Color)ColorConverter.ConvertFromString("#FFCC00");
 			(menuItem.Header as TextBlock).Foreground = new SolidColorBrush(color);
+			_highlightedMenuItem = menuItem;
 		}
 
 		private void AddCollection_Click(object sender, RoutedEventArgs e)
@@ -794,6 +797,10 @@ namespace Zalrazo
 						Application.Current.Shutdown(1);
 						return false;
 					}
+					// Any other failure leaves the folder partly deleted, so the update waits for
+					// a later start.
+					Zalrazo.Utilities.Log.Instance.Error(ex, "Exception at CheckApplicationUpdate() of MainWindows.xaml.cs.");
+					return false;
 				}
 			}
 

@@ -36,7 +36,9 @@ namespace Zalrazo
             string rootSourcePath = input.Item6;
             string manifestFilePath = input.Item7;
             e.Result = new Tuple<LoadingWindow, CancellationTokenSource, string, string>(loadingWindow, cancellationTokenSource, rootSourcePath, manifestFilePath);
-            byte[] zipFileByteArray = Web.GetBytes(new HttpClient(), link, cancellationTokenSource, worker, 0, 100, 100).Result;
+            byte[] zipFileByteArray;
+            using (var httpClient = new HttpClient())
+                zipFileByteArray = Web.GetBytes(httpClient, link, cancellationTokenSource, worker, 0, 100, 100).Result;
             if (cancellationTokenSource.IsCancellationRequested)
                 return;
             File.WriteAllBytes(downloadPath, zipFileByteArray);
@@ -44,14 +46,18 @@ namespace Zalrazo
 
         private void bgUpdateApp_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            Tuple<LoadingWindow, CancellationTokenSource, string, string> result = e.Result as Tuple<LoadingWindow, CancellationTokenSource, string, string>;
-            LoadingWindow loadingWindow = result.Item1;
-            CancellationTokenSource cancellationTokenSource = result.Item2;
-            string rootSourcePath = result.Item3;
-            string manifestFilePath = result.Item4;
-            loadingWindow.Close();
+            // A worker that threw has no result to read. The update then ends as a cancelled one
+            // does, with the loading window found among the open windows.
+            if (e.Error != null)
+                Log.Instance.Error(e.Error, "Exception at bgUpdateApp_DoWork() of MainWindows.xaml.cs.");
+            Tuple<LoadingWindow, CancellationTokenSource, string, string> result = e.Error == null ? e.Result as Tuple<LoadingWindow, CancellationTokenSource, string, string> : null;
+            LoadingWindow loadingWindow = result != null ? result.Item1 : Application.Current.Windows.OfType<LoadingWindow>().FirstOrDefault();
+            CancellationTokenSource cancellationTokenSource = result?.Item2;
+            string rootSourcePath = result?.Item3;
+            string manifestFilePath = result?.Item4;
+            loadingWindow?.Close();
 
-            if (cancellationTokenSource.IsCancellationRequested)
+            if (result == null || cancellationTokenSource.IsCancellationRequested)
             {
                 if (Directory.Exists(manifestFilePath))
                     Directory.Delete(manifestFilePath, true);
@@ -91,6 +97,7 @@ namespace Zalrazo
                 }
                 catch (Exception ex)
                 {
+                    Log.Instance.Error(ex, "Exception at bgUpdateApp_RunWorkerCompleted() of MainWindows.xaml.cs.");
                     Application.Current.Shutdown(1);
                 }
             }

@@ -75,6 +75,7 @@ namespace Zalrazo
         private NamedPipe<string> _namedPipeString = null;
 
         private HttpClientHandler _handler;
+        private System.Windows.Controls.MenuItem _highlightedMenuItem;
         #endregion
 
         private Dictionary<string, bool> CategoryFilters;
@@ -207,7 +208,7 @@ namespace Zalrazo
 
             // A stored install folder that no longer exists is cleared and saved, so later code
             // falls back to its default location.
-            var path = _options.OfflineBooksIntallationsFolderPath;
+            var path = _options?.OfflineBooksIntallationsFolderPath;
             //last time offline mybooks locations is set at V > 21.11
             //but that path now changes to another location in V >= 23.1.15
             //so we reset the settings once the path is no longer valid
@@ -218,8 +219,8 @@ namespace Zalrazo
             }
 
 
-            // This null check comes after _options.OfflineBooksIntallationsFolderPath has already
-            // been read above.
+            // With no stored settings the path above reads as null, and the defaults are used
+            // from here on.
             if (_options == null)
                 _options = new OptionsViewModel();
 
