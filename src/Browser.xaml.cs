@@ -235,7 +235,7 @@ namespace Zalrazo
                 var zalrazoOptions = Config.GetValue("ZalrazoOptions").Replace("\"default_language\"", jsonProperty);
 
                 var uuid = Config.GetValue("uuid");
-                var appVer = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString();
+                var appVer = Environment.OSVersion.ToString();
                 var bookVer = Config.GetValue("BookVersion");
 
                 jsonProperty = "\"app\":{\"uuid\":\"" + uuid + "\",\"ver\":\"" + appVer + "\"},\"book\":{\"ver\":\"" + bookVer + "\"},\"user\":";

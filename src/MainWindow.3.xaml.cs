@@ -559,9 +559,9 @@ namespace Zalrazo
                     : GetBookObjectById(bookId);
 
                 // Reached for both groups and single books. isChapter is true for a lone chapter
-                // shown on its own and for any book picked inside an opened chapter list.
+                // shown on its own and for a chapter inside an opened chapter list.
                 var chapterCollectionName = selectedObject.Title;
-                var isChapter = selectedObject.IsChapter || _CurrentBooksListKey == _ChaptersListKey;
+                var isChapter = selectedObject.IsChapter;
                 if (isBookChapters)
                 {
                     // Looked up in CurrentBooksList, so the group must be present in the list on

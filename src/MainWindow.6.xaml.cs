@@ -627,9 +627,9 @@ namespace Zalrazo
                 if (!(!String.IsNullOrEmpty(book.EbaTitle) && !String.IsNullOrEmpty(book.PreviewDir) && !book.HasNewerVersionToDownload))
                 {
                     // isOnline is read from the UI thread's last IsOnline() check. It is not
-                    // refreshed here. An extract-only job installs a local package and needs no
-                    // connection.
-                    if (!isOnline && !isExtractOnly)
+                    // refreshed here, so even the extract-only path fails when that check was
+                    // negative.
+                    if (!isOnline)
                     {
                         e.Result = result;
                         return;

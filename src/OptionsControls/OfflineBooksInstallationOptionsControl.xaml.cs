@@ -28,22 +28,20 @@ namespace Zalrazo.OptionsControls
 
         private void OpenFolderBrowseDialog()
         {
-            using (System.Windows.Forms.FolderBrowserDialog viewFolderDialog = new System.Windows.Forms.FolderBrowserDialog())
-            {
-                viewFolderDialog.Description = "Select a folder.";
+            System.Windows.Forms.FolderBrowserDialog viewFolderDialog = new System.Windows.Forms.FolderBrowserDialog();
+            viewFolderDialog.Description = "Select a folder.";
 
-                string currentPath = _options.OfflineBooksIntallationsFolderPath;
-                if (!string.IsNullOrEmpty(currentPath))
-                    viewFolderDialog.SelectedPath = currentPath;
+            string currentPath = _options.OfflineBooksIntallationsFolderPath;
+            if (!string.IsNullOrEmpty(currentPath))
+                viewFolderDialog.SelectedPath = currentPath;
 
-                // Cancelling the dialog leaves the path unchanged.
-                if (viewFolderDialog.ShowDialog() != System.Windows.Forms.DialogResult.OK)
-                    return;
+            // Cancelling the dialog leaves the path unchanged.
+            if (viewFolderDialog.ShowDialog() != System.Windows.Forms.DialogResult.OK)
+                return;
 
-                // The property is set on the view model rather than on the text box, so the binding
-                // refreshes the text box.
-                _options.OfflineBooksIntallationsFolderPath = viewFolderDialog.SelectedPath;
-            }
+            // The property is set on the view model rather than on the text box, so the binding
+            // refreshes the text box.
+            _options.OfflineBooksIntallationsFolderPath = viewFolderDialog.SelectedPath;
         }
 
         private void ViewFolderButton_Click(object sender, RoutedEventArgs e)
