@@ -282,7 +282,7 @@ namespace Zalrazo
 
             var factory = new MyResourceHandlerFactory(null);
 
-            if (!_isBook && !requestCookie)
+            if (!isLocalBook)
             {
                 this.browser = new ChromiumWebBrowser(url);
                 this.browser.MenuHandler = new MyMenuHandler();

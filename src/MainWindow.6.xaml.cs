@@ -724,15 +724,16 @@ namespace Zalrazo
         {
             // A worker that threw has no result to read. Its job, found by the worker, then takes
             // the failed path below; a job that a cancel has already removed needs nothing more.
-            var failedJob = e.Error == null ? null : _downloadJobs.Values.FirstOrDefault(j => j.Item1 == sender);
+            Tuple<CancellationTokenSource, BookInfoObject, string, bool> taskResult;
             if (e.Error != null)
             {
                 Log.Instance.Error(e.Error, "Exception at bg_DoWork() of MainWindows.xaml.cs.");
+                var failedJob = _downloadJobs.Values.FirstOrDefault(j => j.Item1 == sender);
                 if (failedJob == null) return;
+                taskResult = new Tuple<CancellationTokenSource, BookInfoObject, string, bool>(failedJob.Item2, failedJob.Item3, "failed", false);
             }
-            var taskResult = failedJob != null
-                ? new Tuple<CancellationTokenSource, BookInfoObject, string, bool>(failedJob.Item2, failedJob.Item3, "failed", false)
-                : e.Result as Tuple<CancellationTokenSource, BookInfoObject, string, bool>;
+            else
+                taskResult = e.Result as Tuple<CancellationTokenSource, BookInfoObject, string, bool>;
             CancellationTokenSource cts = taskResult.Item1;
             BookInfoObject bookObject = taskResult.Item2;
             var taskResultStatus = taskResult.Item3;

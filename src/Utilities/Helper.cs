@@ -42,13 +42,13 @@ namespace Zalrazo.Utilities
                         // valid results will be here..
                         string[] results = startupPath.Split(new[] { '\"' });
 
-                        // set by default the first index without its arguments, then we will validate and apply if there is another result...
-                        string executableApplication = results.Length == 1 ? results[0].Split(new[] { " %" }, StringSplitOptions.None)[0] : results[1];
+                        // set by default the first index , then we will validate and apply if there is another result...
+                        string executableApplication = results.Length == 1 ? results[0] : results[1];
 
-                        // if the executable application is notepad let's remove the %1 that is for the file..
-                        if (executableApplication.ToLower().Contains("notepad.exe") && executableApplication.Contains(" %1"))
+                        // if the executable application still carries its arguments, such as the %1 that is for the file, let's remove them..
+                        if (executableApplication.Contains(" %"))
                         {
-                            executableApplication = executableApplication.Replace(" %1", "");
+                            executableApplication = executableApplication.Substring(0, executableApplication.IndexOf(" %"));
                         }
 
                         // surround with qoutes the file url
