@@ -1,8 +1,0 @@
-using System.Windows;
-
-namespace Zalrazo
-{
-    public partial class MainWindow : Window
-    {
-    }
-}
