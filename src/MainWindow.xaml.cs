@@ -517,8 +517,8 @@ namespace Zalrazo
 
                 //Prepare path if not exist
                 var folder = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
-                var configuredAppFolderName = (string)Config.GetValue("AppFolderName");
-                var configuredSiteName = (string)Config.GetValue("CurrentSiteName");
+                var configuredAppFolderName = Config.GetValue("AppFolderName");
+                var configuredSiteName = Config.GetValue("CurrentSiteName");
                 var path = $@"{folder}\{configuredAppFolderName}";
                 var sitePath = $@"{path}\{configuredSiteName}";
                 var ebaPath = $@"{sitePath}\ebatitle";
