@@ -477,8 +477,7 @@ namespace Zalrazo
             }
             catch (Exception ex)
             {
-                string message = $"Exception at ListBoxItem_MouseDoubleClick() of MainWindow.xaml.cs.";
-                Log.Instance.Error(ex, message);
+                Log.Instance.Error(ex, $"Exception at ListBoxItem_MouseDoubleClick() of MainWindow.xaml.cs.");
             }
         }
 

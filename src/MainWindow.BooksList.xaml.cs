@@ -174,7 +174,7 @@ namespace Zalrazo
             // opacity 0.5, the expired label and disabled buttons. Hidden books lose the cloud
             // icons and show the download icon. A newer version switches both the cloud style and
             // its icon.
-            var bookObject =
+            return
                 new BookInfoObject
                 {
                     Title = book.Title,
@@ -212,8 +212,6 @@ namespace Zalrazo
                     SizeInKB = (book.SizeInKB.HasValue) ? book.SizeInKB.Value : 0,
                     Samples = book.Samples,
                 };
-
-            return bookObject;
         }
 
         /// <summary>
