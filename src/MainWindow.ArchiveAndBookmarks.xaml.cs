@@ -447,13 +447,13 @@ namespace Zalrazo
                     }
                     else
                     {
-                        var book2 = MyBooksList.Where(b => b.BookId == _bookId).FirstOrDefault();
-                        if (book2 != null) MyBooksList.Remove(book2);
+                        var bookInMyBooksList = MyBooksList.Where(b => b.BookId == _bookId).FirstOrDefault();
+                        if (bookInMyBooksList != null) MyBooksList.Remove(bookInMyBooksList);
 
                         if (FilteredCurrentBooksList != null)
                         {
-                            var book3 = FilteredCurrentBooksList.Where(b => b.BookId == _bookId).FirstOrDefault();
-                            if (book3 != null) FilteredCurrentBooksList.Remove(book3);
+                            var bookInFilteredList = FilteredCurrentBooksList.Where(b => b.BookId == _bookId).FirstOrDefault();
+                            if (bookInFilteredList != null) FilteredCurrentBooksList.Remove(bookInFilteredList);
                         }
                     }
                 }
@@ -546,11 +546,11 @@ namespace Zalrazo
             }
             else
             {
-                Grid grid1 = image.Parent as Grid;
-                Grid grid2 = grid1.Parent as Grid;
+                Grid innerGrid = image.Parent as Grid;
+                Grid outerGrid = innerGrid.Parent as Grid;
                 // Relies on the template having the title TextBlock at child index 7 of the outer
                 // grid.
-                bookTitle = (grid2.Children[7] as TextBlock).Text;
+                bookTitle = (outerGrid.Children[7] as TextBlock).Text;
             }
             return bookTitle;
         }
@@ -571,9 +571,9 @@ namespace Zalrazo
             }
             else
             {
-                Grid grid1 = image.Parent as Grid;
-                Grid grid2 = grid1.Parent as Grid;
-                Button button = grid2.Parent as Button;
+                Grid innerGrid = image.Parent as Grid;
+                Grid outerGrid = innerGrid.Parent as Grid;
+                Button button = outerGrid.Parent as Button;
                 bookId = button.Tag as int?;
             }
             return bookId;

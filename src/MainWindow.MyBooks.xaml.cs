@@ -366,13 +366,13 @@ namespace Zalrazo
 
                     foreach (var book in books)
                     {
-                        var menu1 = CreateBookContextMenu();
-                        string imagePath1 = string.IsNullOrEmpty(book.ImageUrl) ? "" : mybooksDir + "\\" + book.ImageUrl;
+                        var chapterMenu = CreateBookContextMenu();
+                        string chapterImagePath = string.IsNullOrEmpty(book.ImageUrl) ? "" : mybooksDir + "\\" + book.ImageUrl;
 
                         bool isExpired = book.ExpiryDate != null && book.ExpiryDate.Value.CompareTo(DateTime.Today) <= 0;
                         bool isPreviewOnly = !String.IsNullOrEmpty(book.EbaTitle) && !String.IsNullOrEmpty(book.PreviewDir);
 
-                        var bookObject = PrepareBookObject(book, menu1, imagePath1, isExpired, !isPreviewOnly, 0);
+                        var bookObject = PrepareBookObject(book, chapterMenu, chapterImagePath, isExpired, !isPreviewOnly, 0);
 
                         if (isNewChapter)
                         {
@@ -446,14 +446,14 @@ namespace Zalrazo
 
                     foreach (var book in books)
                     {
-                        var menu1 = CreateBookContextMenu();
-                        string imagePath1 = mybooksDir + "\\" + book.ImageUrl;
-                        if (!File.Exists(imagePath1)) continue;
+                        var chapterMenu = CreateBookContextMenu();
+                        string chapterImagePath = mybooksDir + "\\" + book.ImageUrl;
+                        if (!File.Exists(chapterImagePath)) continue;
 
                         bool isExpired = book.ExpiryDate != null && book.ExpiryDate.Value.CompareTo(DateTime.Today) <= 0;
                         bool isPreviewOnly = !String.IsNullOrEmpty(book.EbaTitle) && !String.IsNullOrEmpty(book.PreviewDir);
 
-                        var bookObject = PrepareBookObject(book, menu1, imagePath1, isExpired, !isPreviewOnly, 0);
+                        var bookObject = PrepareBookObject(book, chapterMenu, chapterImagePath, isExpired, !isPreviewOnly, 0);
 
                         if (isNewChapter)
                         {

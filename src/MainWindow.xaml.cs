@@ -194,11 +194,11 @@ namespace Zalrazo
             }
         }
 
-        private void namedPipeString_OnRequest(string t)
+        private void namedPipeString_OnRequest(string argument)
         {
             this.Dispatcher.Invoke(() =>
             {
-                CheckApplicationArguments(t);
+                CheckApplicationArguments(argument);
             });
         }
 
@@ -394,19 +394,19 @@ namespace Zalrazo
                 bool isMbookHasOnlyOneChapter = chapterCountInMetaBooks == 1;
                 // Every group from GroupBy holds at least one book, so FirstOrDefault is never
                 // null here.
-                string cab = orderedByTitleMetaBooks.FirstOrDefault().ChapterCollectionName;
+                string chapterCollectionName = orderedByTitleMetaBooks.FirstOrDefault().ChapterCollectionName;
 
                 //create parent DB metadata object
                 var parentContextMenu = CreateBookContextMenu();
                 string parentImageSource = $@"{imagePath}\{orderedByTitleMetaBooks.FirstOrDefault().ImageUrl}";
 
                 //previously populated meta book with the same chapter collection name, if any
-                var existingParentBookInfoObject = AllBooksList.Where(b => b.BookId == 0 && b.Title == cab).FirstOrDefault();
+                var existingParentBookInfoObject = AllBooksList.Where(b => b.BookId == 0 && b.Title == chapterCollectionName).FirstOrDefault();
                 bool hasExistingParentBookInfoObject = existingParentBookInfoObject != null;
 
                 var pBook = new Book
                 {
-                    Title = cab,
+                    Title = chapterCollectionName,
                     BookId = 0,
                     HasNewerVersionToDownload = true,
                 };
@@ -442,7 +442,7 @@ namespace Zalrazo
                         //we dont need to create a mother node for the only chapter, no point! and it create unnecessary user confusion today
                         //just track it as a standalone package
                         bookInfoObject.IsChapter = true;
-                        bookInfoObject.ParentBookTitle = cab;
+                        bookInfoObject.ParentBookTitle = chapterCollectionName;
                         bookObjects.Add(bookInfoObject);
                     }
                     else if (!chapter.Archived)
