@@ -307,8 +307,8 @@ namespace Zalrazo
                 // A chapter counts as expired when its expiry date is today or earlier; with no
                 // expiry date it is never expired.
                 var isExpired = chapter.ExpiryDate != null && !(chapter.ExpiryDate.Value.CompareTo(DateTime.Today) > 0);
-                var hasUpdate = !string.IsNullOrEmpty(chapter.EbaTitle) && !string.IsNullOrEmpty(chapter.PreviewDir);
-                var bookObject = PrepareBookObject(chapter, contextMenu, imagePath, isExpired, !hasUpdate);
+                var isDownloaded = !string.IsNullOrEmpty(chapter.EbaTitle) && !string.IsNullOrEmpty(chapter.PreviewDir);
+                var bookObject = PrepareBookObject(chapter, contextMenu, imagePath, isExpired, !isDownloaded);
                 if (!isOneChapterOnly)
                 {
                     parentBookObject.Children.Add(bookObject);

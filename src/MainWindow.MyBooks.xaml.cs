@@ -353,7 +353,7 @@ namespace Zalrazo
                     var books = booksGroupedByChapterCollectionName.OrderBy(b => b.Title).ToList();
 
                     int chapterCount = books.Count();
-                    bool isNewChapter = chapterCount == 1;
+                    bool hasOnlyOneChapter = chapterCount == 1;
 
                     var bookWithChaptersTitle = books.FirstOrDefault().ChapterCollectionName;
                     var menu = CreateBookContextMenu();
@@ -374,7 +374,7 @@ namespace Zalrazo
 
                         var bookObject = PrepareBookObject(book, chapterMenu, chapterImagePath, isExpired, !isPreviewOnly, 0);
 
-                        if (isNewChapter)
+                        if (hasOnlyOneChapter)
                         {
                             bookObject.IsChapter = true;
                             bookObject.ParentBookTitle = bookWithChaptersTitle;
@@ -435,7 +435,7 @@ namespace Zalrazo
                     if (String.IsNullOrEmpty(books.FirstOrDefault().ImageUrl)) continue;
 
                     int chapterCount = books.Count();
-                    bool isNewChapter = chapterCount == 1;
+                    bool hasOnlyOneChapter = chapterCount == 1;
 
                     var bookWithChaptersTitle = books.FirstOrDefault().ChapterCollectionName;
                     var menu = CreateBookContextMenu();
@@ -455,7 +455,7 @@ namespace Zalrazo
 
                         var bookObject = PrepareBookObject(book, chapterMenu, chapterImagePath, isExpired, !isPreviewOnly, 0);
 
-                        if (isNewChapter)
+                        if (hasOnlyOneChapter)
                         {
                             bookObject.IsChapter = true;
                             bookObject.ParentBookTitle = bookWithChaptersTitle;
