@@ -242,16 +242,16 @@ namespace Zalrazo
                 int? bookId = GetBookIdFromClickedContextMenu(contextMenu.PlacementTarget);
                 string bookTitle = GetBookTitleFromClickedContextMenu(contextMenu.PlacementTarget);
                 // An id of 0 marks an item that is looked up by title instead of by id.
-                bool isOneChapter = bookId.Value == 0;
-                BookInfoObject bookObject = isOneChapter ? GetBookObjectByTitle(bookTitle) : GetBookObjectById(bookId);
+                bool isBookChapters = bookId.Value == 0;
+                BookInfoObject bookObject = isBookChapters ? GetBookObjectByTitle(bookTitle) : GetBookObjectById(bookId);
                 string parentBookTitle = bookObject.ParentBookTitle;
-                bool isBookChapters = !isOneChapter && !String.IsNullOrEmpty(parentBookTitle);
+                bool isOneChapter = !isBookChapters && !String.IsNullOrEmpty(parentBookTitle);
                 bool isDelete = menuItem.IsChecked;
 
                 // The database is changed before the in-memory lists. If the database call throws,
                 // the lists on screen are left untouched.
-                AddToRemoveFromCollectionInDatabase(collectionName, bookObject.Title, bookId.Value, isOneChapter, isDelete);
-                AddToRemoveFromCollectionInBooksLists(collectionName, bookId.Value, bookTitle, isOneChapter, isBookChapters, isDelete);
+                AddToRemoveFromCollectionInDatabase(collectionName, bookObject.Title, bookId.Value, isBookChapters, isDelete);
+                AddToRemoveFromCollectionInBooksLists(collectionName, bookId.Value, bookTitle, isBookChapters, isOneChapter, isDelete);
 
                 // Only the list on screen needs redrawing, and only when it shows the changed
                 // collection.
@@ -275,14 +275,14 @@ namespace Zalrazo
                 ContextMenu contextMenu = menuItem.Parent as ContextMenu;
                 int? bookId = GetBookIdFromClickedContextMenu(contextMenu.PlacementTarget);
                 string bookTitle = GetBookTitleFromClickedContextMenu(contextMenu.PlacementTarget);
-                bool isOneChapter = bookId.Value == 0;
-                BookInfoObject bookObject = isOneChapter ? GetBookObjectByTitle(bookTitle) : GetBookObjectById(bookId);
+                bool isBookChapters = bookId.Value == 0;
+                BookInfoObject bookObject = isBookChapters ? GetBookObjectByTitle(bookTitle) : GetBookObjectById(bookId);
                 string parentBookTitle = bookObject.ParentBookTitle;
-                bool isBookChapters = !isOneChapter && !String.IsNullOrEmpty(parentBookTitle);
+                bool isOneChapter = !isBookChapters && !String.IsNullOrEmpty(parentBookTitle);
                 bool isDelete = true;
 
-                AddToRemoveFromCollectionInDatabase(collectionName, bookObject.Title, bookId.Value, isOneChapter, isDelete);
-                AddToRemoveFromCollectionInBooksLists(collectionName, bookId.Value, bookTitle, isOneChapter, isBookChapters, isDelete);
+                AddToRemoveFromCollectionInDatabase(collectionName, bookObject.Title, bookId.Value, isBookChapters, isDelete);
+                AddToRemoveFromCollectionInBooksLists(collectionName, bookId.Value, bookTitle, isBookChapters, isOneChapter, isDelete);
 
                 UpdateCurrentBooksList(false);
                 UpdateCollectionList();
