@@ -142,9 +142,9 @@ namespace Zalrazo
             if (!menuItems.Any())
                 return;
 
-            var IsMenuItemsToBeDisplayed = FilterRemoveFromCollectionMenuItems(db, menuItems, isBookChaptersContextMenu, chapterCollectionName);
+            var menuItemsToBeDisplayed = FilterRemoveFromCollectionMenuItems(db, menuItems, isBookChaptersContextMenu, chapterCollectionName);
 
-            if (!IsMenuItemsToBeDisplayed.Any())
+            if (!menuItemsToBeDisplayed.Any())
                 return;
 
             myMenuItem.Click -= RemoveFromCollectionMenuItem_Click;
@@ -412,10 +412,10 @@ namespace Zalrazo
             string parentfolderPath = SystemEnvironment.GetFolderPath(SystemEnvironment.SpecialFolder.ApplicationData) + "\\" + appFolderName + "\\" + siteName;
             string myBooksFolder = parentfolderPath + "\\mybooks";
 
-            var list = new List<BookInfoObject>() { childToBeAdded, similarChildBook };
-            int numberOfChaptersInCollection = list.Count();
+            var chapters = new List<BookInfoObject>() { childToBeAdded, similarChildBook };
+            int numberOfChaptersInCollection = chapters.Count();
             ContextMenu bookContextMenu = CreateBookContextMenu();
-            BookInfoObject topChapter = list.OrderBy(b => b.Title).FirstOrDefault();            
+            BookInfoObject topChapter = chapters.OrderBy(b => b.Title).FirstOrDefault();            
 
             using (ZalrazoEntity db = new ZalrazoEntity(Config.GetValue("EntityName")))
             {
@@ -428,9 +428,9 @@ namespace Zalrazo
             // entries by this id together with the title.
             Book book = new Book { Title = chapterCollectionName, BookId = 0, HasNewerVersionToDownload = true };
             BookInfoObject bookObject = PrepareBookObject(book, bookContextMenu, myBooksFolder, false, true, numberOfChaptersInCollection);
-            foreach (var l in list.OrderBy(b => b.Title))
+            foreach (var chapter in chapters.OrderBy(b => b.Title))
             {
-                bookObject.Children.Add(l);
+                bookObject.Children.Add(chapter);
             }
             bookObject.Initialize();
             DictBooksList[collectionName].Add(bookObject);

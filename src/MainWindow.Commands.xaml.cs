@@ -550,8 +550,8 @@ namespace Zalrazo
 			ObservableCollection<BookInfoObject> list;
 			using (var context = new ZalrazoEntity(Zalrazo.Utilities.Config.GetValue("EntityName")))
 			{
-				var list1 = context.Collections.Where(c => c.CollectionName == newCollectionName).ToList();
-				if (list1.Any())
+				var sameNameCollections = context.Collections.Where(c => c.CollectionName == newCollectionName).ToList();
+				if (sameNameCollections.Any())
 				{
 					textbox.Visibility = Visibility.Collapsed;
 					MessageBox.Show("Nama ini telah digunakan oleh koleksi lain. Silakan memasukkan nama yang berbeda.");
@@ -620,9 +620,9 @@ namespace Zalrazo
 		{
 			if (String.IsNullOrEmpty(argument))
 			{
-				string[] argsQQ = Environment.GetCommandLineArgs();
-				if (argsQQ.Length > 1)
-					argument = argsQQ[1];
+				string[] args = Environment.GetCommandLineArgs();
+				if (args.Length > 1)
+					argument = args[1];
 				else
 					return;
 			}
@@ -659,11 +659,11 @@ namespace Zalrazo
 					{
 						Application.Current.Properties["Page"] = page.ToString();
 						ChromiumWebBrowser browser = currentBrowser.browser;
-						string url2 = browser.GetMainFrame().Url;
-						string[] url2Split = url2.Split(new string[] { "#_pg_pg-" }, StringSplitOptions.None);
-						string url3 = url2Split[0] + "#_pg_pg-" + page;
-						browser.GetMainFrame().LoadUrl(url3);
-						browser.GetMainFrame().LoadUrl(url3);
+						string currentUrl = browser.GetMainFrame().Url;
+						string[] currentUrlParts = currentUrl.Split(new string[] { "#_pg_pg-" }, StringSplitOptions.None);
+						string destinationUrl = currentUrlParts[0] + "#_pg_pg-" + page;
+						browser.GetMainFrame().LoadUrl(destinationUrl);
+						browser.GetMainFrame().LoadUrl(destinationUrl);
 						return;
 					}
 					else
@@ -816,16 +816,16 @@ namespace Zalrazo
 			setupFolder.Attributes = System.IO.FileAttributes.Directory | System.IO.FileAttributes.Hidden;
 
 			var cts = new CancellationTokenSource();
-			var l = new LoadingWindow(cts, "Sedang mengunduh versi terbaru. Mohon tunggu.");
+			var loadingWindow = new LoadingWindow(cts, "Sedang mengunduh versi terbaru. Mohon tunggu.");
 			var bw = new BackgroundWorker { WorkerReportsProgress = true, WorkerSupportsCancellation = true };
 
-			bw.ProgressChanged += l.UpdateProgress;
+			bw.ProgressChanged += loadingWindow.UpdateProgress;
 
 			bw.DoWork += bgUpdateApp_DoWork;
 			bw.RunWorkerCompleted += bgUpdateApp_RunWorkerCompleted;
 
 			var prms = new Tuple<LoadingWindow, CancellationTokenSource, string, string, string, string, string>(
-				l,
+				loadingWindow,
 				cts,
 				setupUrl,
 				setupPath,
@@ -833,8 +833,8 @@ namespace Zalrazo
 				updaterPath,
 				setupFolderPath);
 
-			l.Topmost = true;
-			l.Show();
+			loadingWindow.Topmost = true;
+			loadingWindow.Show();
 			Zalrazo.Utilities.Log.Instance.Info("Begin downloading latest app setup asychronously.");
 
 			bw.RunWorkerAsync(prms);

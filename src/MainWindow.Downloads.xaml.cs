@@ -491,11 +491,11 @@ namespace Zalrazo
                     var cts = job.Item2;
                     cts.Cancel();
                 }
-                var bOject = job.Item3;
-                bOject.DownloadProgress = 0;
-                bOject.ProgressBarVisibility = Visibility.Collapsed;
+                var bookObject = job.Item3;
+                bookObject.DownloadProgress = 0;
+                bookObject.ProgressBarVisibility = Visibility.Collapsed;
                 if (isCancel)
-                    bOject.DownloadIconVisibility = Visibility.Visible;
+                    bookObject.DownloadIconVisibility = Visibility.Visible;
 
                 // Start hack to show cloud icon after the download is completed
                 var hasNewerVersionToDownload = false;
@@ -510,19 +510,19 @@ namespace Zalrazo
                 if (isDownloadCompleted)
                 {
                     // Force icon visible just in case the background threads can't catch
-                    SetCloudIconVisibility2(bOject, Visibility.Visible);
+                    SetCloudIconVisibility2(bookObject, Visibility.Visible);
                 }
                 else if (hasNewerVersionToDownload)
                 {
-                    bOject.CloudBackVisibility = Visibility.Visible;
-                    bOject.CloudDoneStyle = Application.Current.Resources["CloudPending"] as Style;
-                    bOject.CloudDoneVisibility = Visibility.Visible;
-                    bOject.DownloadIconVisibility = Visibility.Collapsed;
+                    bookObject.CloudBackVisibility = Visibility.Visible;
+                    bookObject.CloudDoneStyle = Application.Current.Resources["CloudPending"] as Style;
+                    bookObject.CloudDoneVisibility = Visibility.Visible;
+                    bookObject.DownloadIconVisibility = Visibility.Collapsed;
                 }
                 // End of hack
 
-                bOject.CrossBackVisibility = Visibility.Hidden;
-                bOject.CrossForeVisibility = Visibility.Hidden;
+                bookObject.CrossBackVisibility = Visibility.Hidden;
+                bookObject.CrossForeVisibility = Visibility.Hidden;
                 // The entry is removed only after the UI state has been reset. If an earlier step
                 // throws, the entry stays and the book keeps counting as downloading.
                 _downloadJobs.Remove(bookId);

@@ -32,16 +32,16 @@ namespace Zalrazo
             CancellationTokenSource cancellationTokenSource = input.Item2;
             string link = input.Item3;
             string downloadPath = input.Item4;
-            string HowToPage = input.Item5;
-            string rootSourcePath = input.Item6;
-            string manifestFilePath = input.Item7;
-            e.Result = new Tuple<LoadingWindow, CancellationTokenSource, string, string>(loadingWindow, cancellationTokenSource, rootSourcePath, manifestFilePath);
-            byte[] zipFileByteArray;
+            string updaterUrl = input.Item5;
+            string updaterPath = input.Item6;
+            string setupFolderPath = input.Item7;
+            e.Result = new Tuple<LoadingWindow, CancellationTokenSource, string, string>(loadingWindow, cancellationTokenSource, updaterPath, setupFolderPath);
+            byte[] setupFileBytes;
             using (var httpClient = new HttpClient())
-                zipFileByteArray = Web.GetBytes(httpClient, link, cancellationTokenSource, worker, 0, 100, 100).Result;
+                setupFileBytes = Web.GetBytes(httpClient, link, cancellationTokenSource, worker, 0, 100, 100).Result;
             if (cancellationTokenSource.IsCancellationRequested)
                 return;
-            File.WriteAllBytes(downloadPath, zipFileByteArray);
+            File.WriteAllBytes(downloadPath, setupFileBytes);
         }
 
         private void bgUpdateApp_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
@@ -53,14 +53,14 @@ namespace Zalrazo
             Tuple<LoadingWindow, CancellationTokenSource, string, string> result = e.Error == null ? e.Result as Tuple<LoadingWindow, CancellationTokenSource, string, string> : null;
             LoadingWindow loadingWindow = result != null ? result.Item1 : Application.Current.Windows.OfType<LoadingWindow>().FirstOrDefault();
             CancellationTokenSource cancellationTokenSource = result?.Item2;
-            string rootSourcePath = result?.Item3;
-            string manifestFilePath = result?.Item4;
+            string updaterPath = result?.Item3;
+            string setupFolderPath = result?.Item4;
             loadingWindow?.Close();
 
             if (result == null || cancellationTokenSource.IsCancellationRequested)
             {
-                if (Directory.Exists(manifestFilePath))
-                    Directory.Delete(manifestFilePath, true);
+                if (Directory.Exists(setupFolderPath))
+                    Directory.Delete(setupFolderPath, true);
 
                 SplashManager.SplashThread = new Thread(SplashManager.ShowSplash);
                
@@ -72,8 +72,8 @@ namespace Zalrazo
             {
                 try
                 {
-                    string configPath = Path.Combine(manifestFilePath, "update.exe");
-                    if (File.Exists(configPath))
+                    string setupPath = Path.Combine(setupFolderPath, "update.exe");
+                    if (File.Exists(setupPath))
                     {
                         string commonPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
                         string biblioteca = Path.Combine(commonPath, "DrabeRo", "Welrorio Digital Book");
@@ -90,7 +90,7 @@ namespace Zalrazo
                                 Directory.Move(oldPath, backupPath);
                             }
                         }
-                        Process.Start(configPath);
+                        Process.Start(setupPath);
                     }
 
                     Application.Current.Shutdown(1);
@@ -157,16 +157,16 @@ namespace Zalrazo
             ObservableCollection<BookInfoObject> resultsInOC = bookList;
             if (!_options.ShowExpiredBooks)
             {
-                List<BookInfoObject> filteredLstT = resultsInOC.Where(b => b.ImageStyle != Application.Current.Resources["BookCoverExpired"] as Style && b.ImageStyle != Application.Current.Resources["BookCoverExpiredListView"] as Style).ToList();
-                resultsInOC = new ObservableCollection<BookInfoObject>(filteredLstT);
+                List<BookInfoObject> filteredBooks = resultsInOC.Where(b => b.ImageStyle != Application.Current.Resources["BookCoverExpired"] as Style && b.ImageStyle != Application.Current.Resources["BookCoverExpiredListView"] as Style).ToList();
+                resultsInOC = new ObservableCollection<BookInfoObject>(filteredBooks);
             }
 
             ObservableCollection<BookInfoObject> filteredResult = resultsInOC;
             if (!_options.ShowDemoBooks)
             {
-                List<BookInfoObject> filteredLstT = filteredResult.Where(b => b.Samples == null
+                List<BookInfoObject> filteredBooks = filteredResult.Where(b => b.Samples == null
                                     || !b.Samples.Contains("default")).ToList();
-                filteredResult = new ObservableCollection<BookInfoObject>(filteredLstT);
+                filteredResult = new ObservableCollection<BookInfoObject>(filteredBooks);
             }
 
             return filteredResult;
@@ -260,8 +260,8 @@ namespace Zalrazo
         {
             HideLmsDashboard();
             string osVersion = Environment.OSVersion.ToString().Replace(" ", "%20");
-            string targetDashboardPath = this.domainUrl + "/cos/o.x?c=/" + this.siteName + "/ebook&func=feedback&formloc=bookshelf&os=" + osVersion + "&uuid=" + outpost.GetName();
-            InitializeChromium(targetDashboardPath);
+            string feedbackUrl = this.domainUrl + "/cos/o.x?c=/" + this.siteName + "/ebook&func=feedback&formloc=bookshelf&os=" + osVersion + "&uuid=" + outpost.GetName();
+            InitializeChromium(feedbackUrl);
         }
 
         private static void HideLmsDashboard()
@@ -411,10 +411,10 @@ namespace Zalrazo
         {
             Log.Instance.Info("Manage books menu is clicked.");
             HideLmsDashboard();
-            ManageBooks2 _options_window = new ManageBooks2();
-            _options_window.Owner = this;
-            _options_window.DataChanged += new ManageBooks2.DataChangedEventHandler(ManageBooks2_DataChanged);
-            _options_window.ShowDialog();
+            ManageBooks2 manageBooks = new ManageBooks2();
+            manageBooks.Owner = this;
+            manageBooks.DataChanged += new ManageBooks2.DataChangedEventHandler(ManageBooks2_DataChanged);
+            manageBooks.ShowDialog();
         }
 
         private void RegisterLicenseMenu_Click(object sender, RoutedEventArgs e)
@@ -541,10 +541,10 @@ namespace Zalrazo
             else
             { // set category filter
                 CategoryFilters[category] = !CategoryFilters[category];
-                var category1 = CategoryFilters.Where(c => c.Key != "Semua Kategori").ToList();
-                var category2 = CategoryFilters.Where(c => c.Key != "Semua Kategori" && c.Value).ToList();
+                var categories = CategoryFilters.Where(c => c.Key != "Semua Kategori").ToList();
+                var selectedCategories = CategoryFilters.Where(c => c.Key != "Semua Kategori" && c.Value).ToList();
 
-                if (category2.Count == category1.Count)
+                if (selectedCategories.Count == categories.Count)
                 {
                     List<string> copyOfKeys = CategoryFilters.Keys.ToList();
                     foreach (string key in copyOfKeys)
