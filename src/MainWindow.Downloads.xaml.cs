@@ -697,8 +697,7 @@ namespace Zalrazo
                     }
                 }
                 _bookUrl = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\" + appFolderName + @"\" + siteName + @"\ebatitle\" + eBaTitle + @"\" + previewDir + @"\browse.html";
-                var tempTuple = new Tuple<CancellationTokenSource, BookInfoObject, string, bool>(cts, bookObject, "success", isExtractOnly);
-                e.Result = tempTuple;
+                e.Result = new Tuple<CancellationTokenSource, BookInfoObject, string, bool>(cts, bookObject, "success", isExtractOnly);
                 // This runs on the worker thread, after the result has been set to success.
                 bookObject.DownloadProgress = 100;
             }

@@ -193,8 +193,7 @@ namespace Zalrazo
         {
             try
             {
-                string temp = JsonConvert.SerializeObject(_options);
-                UserSettingsManager.SetUserSettings(temp);
+                UserSettingsManager.SetUserSettings(JsonConvert.SerializeObject(_options));
             }
             catch (Exception ex)
             {
