@@ -750,7 +750,7 @@ namespace Zalrazo
                     // dispatcher. CreateNewDownloadJobAndRun must run after CancelDownload has
                     // removed the old entry, because adding the same bookId twice would throw.
                     if (Config.GetValue("IsSessionTimeout") == "1"
-                        && _downloadJobRetryCounts[bookId] < 3)
+                        && _downloadJobRetryCounts[bookId] < MAX_DOWNLOADJOBRETRY)
                     {
                         Application.Current.Properties["IsSessionTimeout"] = "0";
                         bookObject.DownloadProgress = 0;
