@@ -191,10 +191,10 @@ namespace Zalrazo.Utilities
             };
             Log.Instance.Info("Begin attempting to login.");
 
-            System.Net.Cookie _cookie;
-            string json = Web.Login(_client, url, values, cookies, out _cookie);
+            System.Net.Cookie webCookie;
+            string json = Web.Login(_client, url, values, cookies, out webCookie);
 
-            if (_cookie == null)
+            if (webCookie == null)
             {
                 cookie = null;
             }
@@ -202,10 +202,10 @@ namespace Zalrazo.Utilities
             {
                 cookie = new CefSharp.Cookie()
                 {
-                    Name = _cookie.Name,
-                    Value = _cookie.Value,
-                    Path = _cookie.Path,
-                    Expires = _cookie.Expires
+                    Name = webCookie.Name,
+                    Value = webCookie.Value,
+                    Path = webCookie.Path,
+                    Expires = webCookie.Expires
                 };
                 this._cookie = cookie;
             }
@@ -278,7 +278,7 @@ namespace Zalrazo.Utilities
                                 var zipPath = update.Item3;
                                 var extractPath = update.Item4;
 
-                                var db2 = db.PackageLibraries.Where(p => p.PackageName == packageLibrary.PackageName).FirstOrDefault();
+                                var packageInDb = db.PackageLibraries.Where(p => p.PackageName == packageLibrary.PackageName).FirstOrDefault();
 
                                 var unzipSuccessful = ExtractPackage(extractPath, zipPath, true, false, deleteExtractPath);
                                 if (!unzipSuccessful)
@@ -288,8 +288,8 @@ namespace Zalrazo.Utilities
                                 }
                                 else
                                 {
-                                    db2.Version = version.ToString(System.Globalization.CultureInfo.InvariantCulture);
-                                    db.Entry(db2).State = System.Data.Entity.EntityState.Modified;
+                                    packageInDb.Version = version.ToString(System.Globalization.CultureInfo.InvariantCulture);
+                                    db.Entry(packageInDb).State = System.Data.Entity.EntityState.Modified;
                                 }
                             }
 
@@ -570,10 +570,10 @@ namespace Zalrazo.Utilities
                 if (!extractPath.StartsWith(@"\\"))
                     extractPath = @"\\?\" + extractPath;
 
-                using (var zip1 = ZipFile.Read(zipPath))
+                using (var zip = ZipFile.Read(zipPath))
                 {
                     if (!string.IsNullOrEmpty(password))
-                        zip1.Password = password;
+                        zip.Password = password;
 
                     if (isBook)
                     {
@@ -588,19 +588,19 @@ namespace Zalrazo.Utilities
                             if (ct != null)
                             {
                                 _ct = ct;
-                                zip1.ExtractProgress += new EventHandler<ExtractProgressEventArgs>(Zip1_ExtractProgress1);
+                                zip.ExtractProgress += new EventHandler<ExtractProgressEventArgs>(Zip_ExtractProgressCancellable);
                             }
                             else
-                                zip1.ExtractProgress += new EventHandler<ExtractProgressEventArgs>(Zip1_ExtractProgress);
+                                zip.ExtractProgress += new EventHandler<ExtractProgressEventArgs>(Zip_ExtractProgress);
                         }
 
-                        zip1.ZipErrorAction = ZipErrorAction.Throw;
+                        zip.ZipErrorAction = ZipErrorAction.Throw;
 
-                        zip1.ExtractAll(extractPath, ExtractExistingFileAction.OverwriteSilently);
+                        zip.ExtractAll(extractPath, ExtractExistingFileAction.OverwriteSilently);
                     }
                     else
                     {
-                        foreach (var entry in zip1)
+                        foreach (var entry in zip)
                         {
                             entry.Extract(extractPath, ExtractExistingFileAction.OverwriteSilently);
                         }
@@ -617,7 +617,7 @@ namespace Zalrazo.Utilities
             }
         }
 
-        private void Zip1_ExtractProgress1(object sender, ExtractProgressEventArgs e)
+        private void Zip_ExtractProgressCancellable(object sender, ExtractProgressEventArgs e)
         {
             if (_ct != null && _ct.IsCancellationRequested)
             {
@@ -631,7 +631,7 @@ namespace Zalrazo.Utilities
             }
         }
 
-        private void Zip1_ExtractProgress(object sender, ExtractProgressEventArgs e)
+        private void Zip_ExtractProgress(object sender, ExtractProgressEventArgs e)
         {
             if (e.EventType == Ionic.Zip.ZipProgressEventType.Extracting_AfterExtractEntry)
             {
@@ -1163,7 +1163,7 @@ namespace Zalrazo.Utilities
 
         private static void DeleteSavedBooksNotFoundInJson(ZalrazoEntity db, List<int> bookIdsFoundInJson)
         {
-            string mybookspath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\" + Config.GetValue("AppFolderName") + "\\" + Config.GetValue("CurrentSiteName");
+            string sitePath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\" + Config.GetValue("AppFolderName") + "\\" + Config.GetValue("CurrentSiteName");
             bookIdsFoundInJson.Sort();
             List<Book> removingBooks = db.Books.Where(b => !bookIdsFoundInJson.Contains(b.BookId)).ToList<Book>();
             
@@ -1174,10 +1174,10 @@ namespace Zalrazo.Utilities
             {
                 bool deleteEbaTitle = !string.IsNullOrEmpty(book.EbaTitle);
 
-                string eba = mybookspath + "\\ebatitle\\" + book.EbaTitle;
+                string eba = sitePath + "\\ebatitle\\" + book.EbaTitle;
                 var ebatitlePath = eba;
 
-                string image = mybookspath + "\\mybooks\\" + book.ImageUrl;
+                string image = sitePath + "\\mybooks\\" + book.ImageUrl;
                 var coverPath = image;
                 var coverFileExists = File.Exists(coverPath);
 
