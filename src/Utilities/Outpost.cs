@@ -137,8 +137,7 @@ namespace Zalrazo.Utilities
         private bool DeviceIdMatched(Account account)
         {
             var uuid = GetUUID(account.MachineGuid);
-            var accountMachineGuid = account.MachineGuid;
-            var matched = uuid == accountMachineGuid;
+            var matched = uuid == account.MachineGuid;
             if (!matched) ClearDatabase();
             return matched;
         }
@@ -306,9 +305,7 @@ namespace Zalrazo.Utilities
 
         public bool SynchVersionsAndFiles(bool deleteExtractPath = true)
         {
-            var result = SynchVersions() && SynchFiles(deleteExtractPath);
-
-            return result;
+            return SynchVersions() && SynchFiles(deleteExtractPath);
         }
 
         public bool SynchVersions()
@@ -427,9 +424,7 @@ namespace Zalrazo.Utilities
 
                 Log.Instance.Info("Begin checking an account is already exists with UUID: " + localUUID);
                 string result = Web.Post(_client, request);
-                var isExists = result == "1";
-
-                return isExists;
+                return result == "1";
             }
             catch (Exception ex)
             {
@@ -457,9 +452,7 @@ namespace Zalrazo.Utilities
                 request.Content = new FormUrlEncodedContent(valuesDict);
 
                 Log.Instance.Info("Begin registering a new user account.");
-                string result = Web.Post(_client, request);
-
-                return result;
+                return Web.Post(_client, request);
             }
             catch (Exception ex)
             {
@@ -475,13 +468,11 @@ namespace Zalrazo.Utilities
                 RegistryKey key, sub;
                 key = Registry.CurrentUser;
                 sub = key.OpenSubKey("SOFTWARE").OpenSubKey("Zalrazo");
-                var result = sub == null || overrideIsNew ? CreateUUID(machineGuid) : sub.GetValue("UUID").ToString();
-                return result;
+                return sub == null || overrideIsNew ? CreateUUID(machineGuid) : sub.GetValue("UUID").ToString();
             }
             catch (Exception ex)
             {
-                var result = CreateUUID(machineGuid);
-                return result;
+                return CreateUUID(machineGuid);
             }
         }
 
@@ -548,9 +539,7 @@ namespace Zalrazo.Utilities
             }
             catch (Exception ex)
             {
-                var guid = System.Guid.NewGuid().ToString();
-                var guidStr = guid.Replace("-", "");
-                return guidStr;
+                return System.Guid.NewGuid().ToString().Replace("-", "");
             }
         }
 
@@ -1174,15 +1163,13 @@ namespace Zalrazo.Utilities
             {
                 bool deleteEbaTitle = !string.IsNullOrEmpty(book.EbaTitle);
 
-                string eba = sitePath + "\\ebatitle\\" + book.EbaTitle;
-                var ebatitlePath = eba;
+                string ebatitlePath = sitePath + "\\ebatitle\\" + book.EbaTitle;
 
-                string image = sitePath + "\\mybooks\\" + book.ImageUrl;
-                var coverPath = image;
+                string coverPath = sitePath + "\\mybooks\\" + book.ImageUrl;
                 var coverFileExists = File.Exists(coverPath);
 
                 if (deleteEbaTitle && Directory.Exists(ebatitlePath))
-                    Helper.DeleteDirectoriesAsync(eba, true);
+                    Helper.DeleteDirectoriesAsync(ebatitlePath, true);
 
                 if (coverFileExists)
                 {
