@@ -15,7 +15,7 @@ namespace Zalrazo
         /// Keeping the mutex in a field holds the named mutex for the life of the app, so later
         /// launches see it as taken.
         /// </summary>
-        private Mutex m;
+        private Mutex mutex;
 
         private void Application_DispatcherUnhandledException(object sender, System.Windows.Threading.DispatcherUnhandledExceptionEventArgs e)
         {
@@ -46,12 +46,12 @@ namespace Zalrazo
             // If app is already running, send the launch argument then exit.
             // If no active app is detected, proceed with normal launch.
             Log.Instance.Info("Begin checking for app instance.");
-            bool one;
-            // initiallyOwned is true, and one comes back false when another process already owns
+            bool createdNew;
+            // initiallyOwned is true, and createdNew comes back false when another process already owns
             // this name.
-            m = new Mutex(true, "PSE3BC52CA7296446DAA25CC27F26E0BE1C", out one);
+            mutex = new Mutex(true, "PSE3BC52CA7296446DAA25CC27F26E0BE1C", out createdNew);
 
-            if (!one)
+            if (!createdNew)
             {
                 // Check launch argument to pass
                 string[] args = Environment.GetCommandLineArgs();
