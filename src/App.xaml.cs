@@ -19,7 +19,6 @@ namespace Zalrazo
 
         private void Application_DispatcherUnhandledException(object sender, System.Windows.Threading.DispatcherUnhandledExceptionEventArgs e)
         {
-            var detailedMessage = $"Global exception = {e.Exception}; Stack Trace = {e.Exception.StackTrace}";
             Log.Instance.Error(e.Exception, e.Exception.StackTrace);
             // Marking the exception handled keeps the app running instead of terminating it.
             e.Handled = true;

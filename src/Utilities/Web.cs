@@ -70,8 +70,6 @@ namespace Zalrazo.Utilities
 
                 HttpResponseMessage result = client.PostAsync(url, formUrlEncodedContent).Result;
 
-                var x = result.Headers.Where(h => h.Key == "Set-Cookie").FirstOrDefault();
-
                 string response = result.Content.ReadAsStringAsync().Result;
                 return response;
             }
