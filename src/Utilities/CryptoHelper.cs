@@ -106,8 +106,7 @@ namespace Zalrazo.Utilities
             if (writeToFile)
                 File.WriteAllBytes(file, bytesDecrypted);
 
-            MemoryStream memoryStream = new MemoryStream(bytesDecrypted);
-            return memoryStream;
+            return new MemoryStream(bytesDecrypted);
         }
 
         public static string EncryptText(string input, string password)
@@ -121,9 +120,7 @@ namespace Zalrazo.Utilities
 
             byte[] bytesEncrypted = AES_Encrypt(bytesToBeEncrypted, passwordBytes);
 
-            string result = Convert.ToBase64String(bytesEncrypted);
-
-            return result;
+            return Convert.ToBase64String(bytesEncrypted);
         }
 
         public static string DecryptText(string input, string password)
@@ -135,9 +132,7 @@ namespace Zalrazo.Utilities
 
             byte[] bytesDecrypted = AES_Decrypt(bytesToBeDecrypted, passwordBytes);
 
-            string result = Encoding.UTF8.GetString(bytesDecrypted);
-
-            return result;
+            return Encoding.UTF8.GetString(bytesDecrypted);
         }
 
         public static string OpenSSLDecrypt(string encrypted, string passphrase)

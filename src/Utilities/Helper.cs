@@ -260,9 +260,7 @@ namespace Zalrazo.Utilities
                 Xabe.FFmpeg.FFmpeg.SetExecutablesPath(binPath, "ffmpeg", "ffprobe");
                 Xabe.FFmpeg.IMediaInfo mediaInfo = Xabe.FFmpeg.FFmpeg.GetMediaInfo(path).Result;
 
-                bool result = mediaInfo.Duration.TotalMilliseconds > 0;
-
-                return result;
+                return mediaInfo.Duration.TotalMilliseconds > 0;
             }
             catch (Exception e)
             {
@@ -284,8 +282,7 @@ namespace Zalrazo.Utilities
                     string serialNumber = (wmi_HD["SerialNumber"] == null) ? "None" : wmi_HD["SerialNumber"].ToString();
                     hardDriveSerialNumbers.Add(serialNumber);
                 }
-                string result = hardDriveSerialNumbers[0];
-                return result;
+                return hardDriveSerialNumbers[0];
             }
             catch (Exception e)
             {

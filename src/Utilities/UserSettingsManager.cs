@@ -12,8 +12,7 @@ namespace Zalrazo.Utilities
                 try
                 {
                     string value = Properties.Settings.Default.OlfBookId;
-                    int newValue = Convert.ToInt32(value);
-                    return newValue;
+                    return Convert.ToInt32(value);
                 }
                 catch (Exception ex)
                 {
@@ -108,8 +107,7 @@ namespace Zalrazo.Utilities
 
             try
             {
-                OptionsViewModel options = JsonConvert.DeserializeObject<OptionsViewModel>(userSettings);
-                return options;
+                return JsonConvert.DeserializeObject<OptionsViewModel>(userSettings);
             }
             catch (Exception ex)
             {
