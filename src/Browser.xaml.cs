@@ -106,15 +106,15 @@ namespace Zalrazo
             else
                 browser.Load(url);
 
-            var ma = new CefWindowsFormsHost();
-            ma.Child = browser;
+            var browserHost = new CefWindowsFormsHost();
+            browserHost.Child = browser;
 
             if (url.Contains("func=assets"))
             {
                 MainGrid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(35) });
                 MainGrid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
 
-                ma.SetValue(Grid.RowProperty, 1);
+                browserHost.SetValue(Grid.RowProperty, 1);
 
                 WindowChrome wc = new WindowChrome();
                 wc.CaptionHeight = 35;
@@ -171,7 +171,7 @@ namespace Zalrazo
                 MainGrid.Children.Add(grid);
             }
 
-            MainGrid.Children.Add(ma);
+            MainGrid.Children.Add(browserHost);
             hasCleanedUp = false;
         }
 
@@ -271,10 +271,10 @@ namespace Zalrazo
         private void InitializeBrowser(string url)
         {
             var browserSettings = new BrowserSettings();
-            var requestCookie = url.Contains("OEBPS");
+            var isBookPopup = url.Contains("OEBPS");
             // Only a book or its popup, loaded from local files, reads its sibling files and
             // reaches server_path from a file URL; remote pages keep the same-origin policy.
-            var isLocalBook = _isBook || requestCookie;
+            var isLocalBook = _isBook || isBookPopup;
             browserSettings.FileAccessFromFileUrls = isLocalBook ? CefState.Enabled : CefState.Disabled;
             browserSettings.UniversalAccessFromFileUrls = isLocalBook ? CefState.Enabled : CefState.Disabled;
             browserSettings.WebSecurity = CefState.Enabled;
@@ -451,10 +451,10 @@ namespace Zalrazo
                 string[] urlParam = inputUrl.Split(delimeter, StringSplitOptions.None);
 
                 delimeter = new string[] { "&" };
-                string[] urlParam2 = urlParam[1].Split(delimeter, StringSplitOptions.None);
+                string[] queryParams = urlParam[1].Split(delimeter, StringSplitOptions.None);
 
-                int bookId = Convert.ToInt32(urlParam2.First(p => p.StartsWith("bookid=")).Replace("bookid=", ""));
-                string bookPage = urlParam2.First(p => p.StartsWith("page=")).Replace("page=", "#");
+                int bookId = Convert.ToInt32(queryParams.First(p => p.StartsWith("bookid=")).Replace("bookid=", ""));
+                string bookPage = queryParams.First(p => p.StartsWith("page=")).Replace("page=", "#");
 
                 using (var context = new ZalrazoEntity(Config.GetValue("EntityName")))
                 {

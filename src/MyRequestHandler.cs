@@ -141,13 +141,13 @@ namespace Zalrazo
             {
                 if (isMainCss || isLoadbookJs) Log.Instance.Info("Incorrect local domain URL: " + url);
 
-                var str1 = url.Split('/');
-                var str = isServerPath ? "file://" + str1[2] : originalDomainUrl + str1[3];
-                if (isMainCss || isLoadbookJs) Log.Instance.Info("str: " + str);
+                var urlParts = url.Split('/');
+                var incorrectDomainUrl = isServerPath ? "file://" + urlParts[2] : originalDomainUrl + urlParts[3];
+                if (isMainCss || isLoadbookJs) Log.Instance.Info("str: " + incorrectDomainUrl);
 
                 // Replace swaps every occurrence of the prefix, not only the first, so a prefix
                 // that repeats later in the URL is rewritten there too.
-                url = url.Replace(str, newDomainUrl);
+                url = url.Replace(incorrectDomainUrl, newDomainUrl);
 
                 if (isMainCss || isLoadbookJs) Log.Instance.Info("Corrected URL 1 local domain URL: " + url);
 
