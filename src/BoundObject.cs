@@ -160,9 +160,7 @@ namespace Zalrazo
                     // build directory list
                     DirectoryObject directory = new DirectoryObject(filePath, "folder");
 
-                    string json_folders = JsonConvert.SerializeObject(directory.children);
-
-                    return json_folders;
+                    return JsonConvert.SerializeObject(directory.children);
                 }
                 catch (Exception ex)
                 {

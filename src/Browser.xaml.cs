@@ -411,8 +411,7 @@ namespace Zalrazo
                     {
                         try
                         {
-                            string bookUrl = GetBookUrl(e.FailedUrl);
-                            _bookUrl = bookUrl;
+                            _bookUrl = GetBookUrl(e.FailedUrl);
                             browser.Load(_bookUrl);
                         }
                         catch (Exception ex)
@@ -442,7 +441,6 @@ namespace Zalrazo
         /// <returns></returns>
         private string GetBookUrl(string inputUrl)
         {
-            string bookUrl = _bookUrl;
             inputUrl = inputUrl.ToLower();
 
             if (inputUrl.Contains("?") && inputUrl.Contains("bookid=") && inputUrl.Contains("&") && inputUrl.Contains("page="))
@@ -461,12 +459,11 @@ namespace Zalrazo
                     var siteName = Config.GetValue("CurrentSiteName");
                     var book = context.Books.Find(bookId);
 
-                    bookUrl = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\" + appFolderName + "\\" + siteName + "\\ebatitle\\" + book.EbaTitle + "\\" + book.PreviewDir + "\\browse.html" + bookPage;
-                    return bookUrl;
+                    return Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\" + appFolderName + "\\" + siteName + "\\ebatitle\\" + book.EbaTitle + "\\" + book.PreviewDir + "\\browse.html" + bookPage;
                 }
             }
 
-            return bookUrl;
+            return _bookUrl;
         }
 
         private bool IsLinkToBook(string failedUrl)
@@ -617,7 +614,6 @@ namespace Zalrazo
         private void PlayAudio(string failedUrl)
         {
             string url = _bookUrl.Split('#')[0].Replace(@"\browse.html", "") + @"\OEBPS\" + failedUrl.Replace("audio://", "").Replace("/", "\\");
-            string fileUrl = url;
 
             // Another audio link replaces the clip that is loaded.
             if (_audioPlayer != null && url != _audioUrl)
@@ -627,7 +623,7 @@ namespace Zalrazo
             {
                 _audioUrl = url;
                 _audioPlayer = new System.Windows.Media.MediaPlayer();
-                _audioPlayer.Open(new Uri(GetTempFileUrl(fileUrl)));
+                _audioPlayer.Open(new Uri(GetTempFileUrl(url)));
                 _audioPlayer.Play();
                 _isPlaying = true;
             }

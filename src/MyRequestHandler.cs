@@ -66,8 +66,7 @@ namespace Zalrazo
         {
             // Returning true lets mailto and psereader links be handed to the operating system;
             // any other unknown scheme is left alone.
-            var isProtocolUrl = url.StartsWith("mailto") || url.StartsWith(protocolUrl);
-            return isProtocolUrl;
+            return url.StartsWith("mailto") || url.StartsWith(protocolUrl);
         }
 
         public bool OnQuotaRequest(IWebBrowser browserControl, IBrowser browser, string originUrl, long newSize, IRequestCallback callback)
@@ -191,52 +190,44 @@ namespace Zalrazo
 
         private bool isRedeemBooksUrl(string url)
         {
-            var IsRedeemBooksUrl = url.Contains(redeemBooksUrl);
-            return IsRedeemBooksUrl;
+            return url.Contains(redeemBooksUrl);
         }
 
         private bool isHomeButtonOrMyBooksUrl(string url)
         {
             // A URL ending in ":/" counts as a home request, so a bare scheme with a single slash
             // is cancelled too.
-            var IsHomeButtonOrMyBooksUrl = url.Contains(homeButtonUrl) || url.Contains(myBooksUrl) || url.EndsWith(":/");
-            return IsHomeButtonOrMyBooksUrl;
+            return url.Contains(homeButtonUrl) || url.Contains(myBooksUrl) || url.EndsWith(":/");
         }
 
         private bool isAudio(string url)
         {
-            var IsAudio = url.StartsWith(audioDomainUrl);
-            return IsAudio;
+            return url.StartsWith(audioDomainUrl);
         }
 
         private bool isVideo(string url)
         {
-            var IsVideo = url.StartsWith(videoDomainUrl);
-            return IsVideo;
+            return url.StartsWith(videoDomainUrl);
         }
 
         private bool isBookUrl(string url)
         {
-            var IsBookUrl = url.Contains("browse.html") && !url.Contains("#");
-            return IsBookUrl;
+            return url.Contains("browse.html") && !url.Contains("#");
         }
 
         private bool isPopup(string url)
         {
-            var IsPopup = url.StartsWith(popupDomainUrl); 
-            return IsPopup;
+            return url.StartsWith(popupDomainUrl);
         }
 
         private bool isLinkToBookUrl(string url)
         {
-            var IsOpenBookUrl = url.StartsWith(linkToBookDomainUrl);
-            return IsOpenBookUrl;
+            return url.StartsWith(linkToBookDomainUrl);
         }
 
         private bool IsOnlineDomainUrl(string url)
         {
-            var IsOnlineDomainUrl = url.StartsWith(onlineDomainUrl, StringComparison.OrdinalIgnoreCase) && !url.Contains("bookmark") && !url.Contains("/ebook&func=assets");
-            return IsOnlineDomainUrl;
+            return url.StartsWith(onlineDomainUrl, StringComparison.OrdinalIgnoreCase) && !url.Contains("bookmark") && !url.Contains("/ebook&func=assets");
         }
 
 
