@@ -10,7 +10,7 @@ namespace Zalrazo.Converters
         {
             // Subtracts 45 from the height. For example, 300 becomes 255. It is one-way only,
             // because ConvertBack is not supported.
-            return ((double)System.Convert.ToDouble(value) - 45);
+            return (System.Convert.ToDouble(value) - 45);
         }
 
         object IValueConverter.ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)

@@ -10,7 +10,7 @@ namespace Zalrazo.Converters
         {
             // Passes the width through unchanged, converted to a double. For example, 200 stays
             // 200. It is one-way only.
-            return ((double)System.Convert.ToDouble(value) - 0);
+            return (System.Convert.ToDouble(value) - 0);
         }
 
         object IValueConverter.ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)

@@ -10,7 +10,7 @@ namespace Zalrazo.Converters
         {
             // Subtracts 36 from the width. For example, 200 becomes 164. It is one-way only,
             // because ConvertBack is not supported.
-            return ((double)System.Convert.ToDouble(value) - 36);
+            return (System.Convert.ToDouble(value) - 36);
         }
 
         object IValueConverter.ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)

@@ -10,7 +10,7 @@ namespace Zalrazo.Converters
         {
             // Adds 10 to the width. For example, 164 becomes 174. It is one-way only, because
             // ConvertBack is not supported.
-            return ((double)System.Convert.ToDouble(value) + 10);
+            return (System.Convert.ToDouble(value) + 10);
         }
 
         object IValueConverter.ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
