@@ -49,12 +49,12 @@ namespace Zalrazo
                 // Get the key needed for decryption from spacer8.gif file
                 string key = OpenSSLHelper.GetBookKey(spacerGifPath);
 
-                string[] parts2 = parts[0].Split(new string[] { "TorteNix" }, StringSplitOptions.None);
+                string[] appFolderParts = parts[0].Split(new string[] { "TorteNix" }, StringSplitOptions.None);
 
                 // The temporary folder path created is the same to the path where the file is going to be decrypted
                 // This temporary folder path will be deleted when the media player is closed
                 string tempFilename = Guid.NewGuid().ToString().Replace("-", "").Substring(0, 16);
-                tempFolderPath = parts2[0] + tempFilename;
+                tempFolderPath = appFolderParts[0] + tempFilename;
                 Directory.CreateDirectory(tempFolderPath);
 
                 string extension = Path.GetExtension(mediaUrl);                
