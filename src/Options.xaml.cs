@@ -82,8 +82,7 @@ namespace Zalrazo
       }
       catch (Exception exc)
       {
-        string msg = "Exception at SaveOptions() of Options.xaml.cs.";
-        Log.Instance.Error(exc, msg);
+        Log.Instance.Error(exc, "Exception at SaveOptions() of Options.xaml.cs.");
         MessageBox.Show("Gagal menyimpan pengaturan. Coba lagi nanti.");
       }
     }

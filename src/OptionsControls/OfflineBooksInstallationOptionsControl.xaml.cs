@@ -60,8 +60,7 @@ namespace Zalrazo.OptionsControls
             }
             catch (Exception ex)
             {
-                string message = "Exception at ViewFolderButton_Click() of OfflineBooksInstallationOptionsControl.cs.";
-                Utilities.Log.Instance.Error(ex, message);
+                Utilities.Log.Instance.Error(ex, "Exception at ViewFolderButton_Click() of OfflineBooksInstallationOptionsControl.cs.");
 
                 MessageBox.Show("Failed to view folder. Please provide a valid folder path.");
             }
