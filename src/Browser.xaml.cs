@@ -106,15 +106,15 @@ namespace Zalrazo
             else
                 browser.Load(url);
 
-            var ma = new CefWindowsFormsHost();
-            ma.Child = browser;
+            var browserHost = new CefWindowsFormsHost();
+            browserHost.Child = browser;
 
             if (url.Contains("func=assets"))
             {
                 MainGrid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(35) });
                 MainGrid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
 
-                ma.SetValue(Grid.RowProperty, 1);
+                browserHost.SetValue(Grid.RowProperty, 1);
 
                 WindowChrome wc = new WindowChrome();
                 wc.CaptionHeight = 35;
@@ -171,7 +171,7 @@ namespace Zalrazo
                 MainGrid.Children.Add(grid);
             }
 
-            MainGrid.Children.Add(ma);
+            MainGrid.Children.Add(browserHost);
             hasCleanedUp = false;
         }
 
@@ -271,10 +271,10 @@ namespace Zalrazo
         private void InitializeBrowser(string url)
         {
             var browserSettings = new BrowserSettings();
-            var requestCookie = url.Contains("OEBPS");
+            var isBookPopup = url.Contains("OEBPS");
             // Only a book or its popup, loaded from local files, reads its sibling files and
             // reaches server_path from a file URL; remote pages keep the same-origin policy.
-            var isLocalBook = _isBook || requestCookie;
+            var isLocalBook = _isBook || isBookPopup;
             browserSettings.FileAccessFromFileUrls = isLocalBook ? CefState.Enabled : CefState.Disabled;
             browserSettings.UniversalAccessFromFileUrls = isLocalBook ? CefState.Enabled : CefState.Disabled;
             browserSettings.WebSecurity = CefState.Enabled;
@@ -411,8 +411,7 @@ namespace Zalrazo
                     {
                         try
                         {
-                            string bookUrl = GetBookUrl(e.FailedUrl);
-                            _bookUrl = bookUrl;
+                            _bookUrl = GetBookUrl(e.FailedUrl);
                             browser.Load(_bookUrl);
                         }
                         catch (Exception ex)
@@ -442,7 +441,6 @@ namespace Zalrazo
         /// <returns></returns>
         private string GetBookUrl(string inputUrl)
         {
-            string bookUrl = _bookUrl;
             inputUrl = inputUrl.ToLower();
 
             if (inputUrl.Contains("?") && inputUrl.Contains("bookid=") && inputUrl.Contains("&") && inputUrl.Contains("page="))
@@ -451,22 +449,21 @@ namespace Zalrazo
                 string[] urlParam = inputUrl.Split(delimeter, StringSplitOptions.None);
 
                 delimeter = new string[] { "&" };
-                string[] urlParam2 = urlParam[1].Split(delimeter, StringSplitOptions.None);
+                string[] queryParams = urlParam[1].Split(delimeter, StringSplitOptions.None);
 
-                int bookId = Convert.ToInt32(urlParam2.First(p => p.StartsWith("bookid=")).Replace("bookid=", ""));
-                string bookPage = urlParam2.First(p => p.StartsWith("page=")).Replace("page=", "#");
+                int bookId = Convert.ToInt32(queryParams.First(p => p.StartsWith("bookid=")).Replace("bookid=", ""));
+                string bookPage = queryParams.First(p => p.StartsWith("page=")).Replace("page=", "#");
 
                 using (var context = new ZalrazoEntity(Config.GetValue("EntityName")))
                 {
                     var siteName = Config.GetValue("CurrentSiteName");
                     var book = context.Books.Find(bookId);
 
-                    bookUrl = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\" + appFolderName + "\\" + siteName + "\\ebatitle\\" + book.EbaTitle + "\\" + book.PreviewDir + "\\browse.html" + bookPage;
-                    return bookUrl;
+                    return Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\" + appFolderName + "\\" + siteName + "\\ebatitle\\" + book.EbaTitle + "\\" + book.PreviewDir + "\\browse.html" + bookPage;
                 }
             }
 
-            return bookUrl;
+            return _bookUrl;
         }
 
         private bool IsLinkToBook(string failedUrl)
@@ -617,7 +614,6 @@ namespace Zalrazo
         private void PlayAudio(string failedUrl)
         {
             string url = _bookUrl.Split('#')[0].Replace(@"\browse.html", "") + @"\OEBPS\" + failedUrl.Replace("audio://", "").Replace("/", "\\");
-            string fileUrl = url;
 
             // Another audio link replaces the clip that is loaded.
             if (_audioPlayer != null && url != _audioUrl)
@@ -627,7 +623,7 @@ namespace Zalrazo
             {
                 _audioUrl = url;
                 _audioPlayer = new System.Windows.Media.MediaPlayer();
-                _audioPlayer.Open(new Uri(GetTempFileUrl(fileUrl)));
+                _audioPlayer.Open(new Uri(GetTempFileUrl(url)));
                 _audioPlayer.Play();
                 _isPlaying = true;
             }

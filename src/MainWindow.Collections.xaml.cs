@@ -142,9 +142,9 @@ namespace Zalrazo
             if (!menuItems.Any())
                 return;
 
-            var IsMenuItemsToBeDisplayed = FilterRemoveFromCollectionMenuItems(db, menuItems, isBookChaptersContextMenu, chapterCollectionName);
+            var menuItemsToBeDisplayed = FilterRemoveFromCollectionMenuItems(db, menuItems, isBookChaptersContextMenu, chapterCollectionName);
 
-            if (!IsMenuItemsToBeDisplayed.Any())
+            if (!menuItemsToBeDisplayed.Any())
                 return;
 
             myMenuItem.Click -= RemoveFromCollectionMenuItem_Click;
@@ -242,16 +242,16 @@ namespace Zalrazo
                 int? bookId = GetBookIdFromClickedContextMenu(contextMenu.PlacementTarget);
                 string bookTitle = GetBookTitleFromClickedContextMenu(contextMenu.PlacementTarget);
                 // An id of 0 marks an item that is looked up by title instead of by id.
-                bool isOneChapter = bookId.Value == 0;
-                BookInfoObject bookObject = isOneChapter ? GetBookObjectByTitle(bookTitle) : GetBookObjectById(bookId);
+                bool isBookChapters = bookId.Value == 0;
+                BookInfoObject bookObject = isBookChapters ? GetBookObjectByTitle(bookTitle) : GetBookObjectById(bookId);
                 string parentBookTitle = bookObject.ParentBookTitle;
-                bool isBookChapters = !isOneChapter && !String.IsNullOrEmpty(parentBookTitle);
+                bool isOneChapter = !isBookChapters && !String.IsNullOrEmpty(parentBookTitle);
                 bool isDelete = menuItem.IsChecked;
 
                 // The database is changed before the in-memory lists. If the database call throws,
                 // the lists on screen are left untouched.
-                AddToRemoveFromCollectionInDatabase(collectionName, bookObject.Title, bookId.Value, isOneChapter, isDelete);
-                AddToRemoveFromCollectionInBooksLists(collectionName, bookId.Value, bookTitle, isOneChapter, isBookChapters, isDelete);
+                AddToRemoveFromCollectionInDatabase(collectionName, bookObject.Title, bookId.Value, isBookChapters, isDelete);
+                AddToRemoveFromCollectionInBooksLists(collectionName, bookId.Value, bookTitle, isBookChapters, isOneChapter, isDelete);
 
                 // Only the list on screen needs redrawing, and only when it shows the changed
                 // collection.
@@ -275,14 +275,14 @@ namespace Zalrazo
                 ContextMenu contextMenu = menuItem.Parent as ContextMenu;
                 int? bookId = GetBookIdFromClickedContextMenu(contextMenu.PlacementTarget);
                 string bookTitle = GetBookTitleFromClickedContextMenu(contextMenu.PlacementTarget);
-                bool isOneChapter = bookId.Value == 0;
-                BookInfoObject bookObject = isOneChapter ? GetBookObjectByTitle(bookTitle) : GetBookObjectById(bookId);
+                bool isBookChapters = bookId.Value == 0;
+                BookInfoObject bookObject = isBookChapters ? GetBookObjectByTitle(bookTitle) : GetBookObjectById(bookId);
                 string parentBookTitle = bookObject.ParentBookTitle;
-                bool isBookChapters = !isOneChapter && !String.IsNullOrEmpty(parentBookTitle);
+                bool isOneChapter = !isBookChapters && !String.IsNullOrEmpty(parentBookTitle);
                 bool isDelete = true;
 
-                AddToRemoveFromCollectionInDatabase(collectionName, bookObject.Title, bookId.Value, isOneChapter, isDelete);
-                AddToRemoveFromCollectionInBooksLists(collectionName, bookId.Value, bookTitle, isOneChapter, isBookChapters, isDelete);
+                AddToRemoveFromCollectionInDatabase(collectionName, bookObject.Title, bookId.Value, isBookChapters, isDelete);
+                AddToRemoveFromCollectionInBooksLists(collectionName, bookId.Value, bookTitle, isBookChapters, isOneChapter, isDelete);
 
                 UpdateCurrentBooksList(false);
                 UpdateCollectionList();
@@ -412,10 +412,10 @@ namespace Zalrazo
             string parentfolderPath = SystemEnvironment.GetFolderPath(SystemEnvironment.SpecialFolder.ApplicationData) + "\\" + appFolderName + "\\" + siteName;
             string myBooksFolder = parentfolderPath + "\\mybooks";
 
-            var list = new List<BookInfoObject>() { childToBeAdded, similarChildBook };
-            int numberOfChaptersInCollection = list.Count();
+            var chapters = new List<BookInfoObject>() { childToBeAdded, similarChildBook };
+            int numberOfChaptersInCollection = chapters.Count();
             ContextMenu bookContextMenu = CreateBookContextMenu();
-            BookInfoObject topChapter = list.OrderBy(b => b.Title).FirstOrDefault();            
+            BookInfoObject topChapter = chapters.OrderBy(b => b.Title).FirstOrDefault();            
 
             using (ZalrazoEntity db = new ZalrazoEntity(Config.GetValue("EntityName")))
             {
@@ -428,9 +428,9 @@ namespace Zalrazo
             // entries by this id together with the title.
             Book book = new Book { Title = chapterCollectionName, BookId = 0, HasNewerVersionToDownload = true };
             BookInfoObject bookObject = PrepareBookObject(book, bookContextMenu, myBooksFolder, false, true, numberOfChaptersInCollection);
-            foreach (var l in list.OrderBy(b => b.Title))
+            foreach (var chapter in chapters.OrderBy(b => b.Title))
             {
-                bookObject.Children.Add(l);
+                bookObject.Children.Add(chapter);
             }
             bookObject.Initialize();
             DictBooksList[collectionName].Add(bookObject);

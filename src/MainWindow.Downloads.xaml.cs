@@ -491,11 +491,11 @@ namespace Zalrazo
                     var cts = job.Item2;
                     cts.Cancel();
                 }
-                var bOject = job.Item3;
-                bOject.DownloadProgress = 0;
-                bOject.ProgressBarVisibility = Visibility.Collapsed;
+                var bookObject = job.Item3;
+                bookObject.DownloadProgress = 0;
+                bookObject.ProgressBarVisibility = Visibility.Collapsed;
                 if (isCancel)
-                    bOject.DownloadIconVisibility = Visibility.Visible;
+                    bookObject.DownloadIconVisibility = Visibility.Visible;
 
                 // Start hack to show cloud icon after the download is completed
                 var hasNewerVersionToDownload = false;
@@ -510,19 +510,19 @@ namespace Zalrazo
                 if (isDownloadCompleted)
                 {
                     // Force icon visible just in case the background threads can't catch
-                    SetCloudIconVisibility2(bOject, Visibility.Visible);
+                    SetCloudIconVisibility2(bookObject, Visibility.Visible);
                 }
                 else if (hasNewerVersionToDownload)
                 {
-                    bOject.CloudBackVisibility = Visibility.Visible;
-                    bOject.CloudDoneStyle = Application.Current.Resources["CloudPending"] as Style;
-                    bOject.CloudDoneVisibility = Visibility.Visible;
-                    bOject.DownloadIconVisibility = Visibility.Collapsed;
+                    bookObject.CloudBackVisibility = Visibility.Visible;
+                    bookObject.CloudDoneStyle = Application.Current.Resources["CloudPending"] as Style;
+                    bookObject.CloudDoneVisibility = Visibility.Visible;
+                    bookObject.DownloadIconVisibility = Visibility.Collapsed;
                 }
                 // End of hack
 
-                bOject.CrossBackVisibility = Visibility.Hidden;
-                bOject.CrossForeVisibility = Visibility.Hidden;
+                bookObject.CrossBackVisibility = Visibility.Hidden;
+                bookObject.CrossForeVisibility = Visibility.Hidden;
                 // The entry is removed only after the UI state has been reset. If an earlier step
                 // throws, the entry stays and the book keeps counting as downloading.
                 _downloadJobs.Remove(bookId);
@@ -697,8 +697,7 @@ namespace Zalrazo
                     }
                 }
                 _bookUrl = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\" + appFolderName + @"\" + siteName + @"\ebatitle\" + eBaTitle + @"\" + previewDir + @"\browse.html";
-                var tempTuple = new Tuple<CancellationTokenSource, BookInfoObject, string, bool>(cts, bookObject, "success", isExtractOnly);
-                e.Result = tempTuple;
+                e.Result = new Tuple<CancellationTokenSource, BookInfoObject, string, bool>(cts, bookObject, "success", isExtractOnly);
                 // This runs on the worker thread, after the result has been set to success.
                 bookObject.DownloadProgress = 100;
             }
@@ -751,7 +750,7 @@ namespace Zalrazo
                     // dispatcher. CreateNewDownloadJobAndRun must run after CancelDownload has
                     // removed the old entry, because adding the same bookId twice would throw.
                     if (Config.GetValue("IsSessionTimeout") == "1"
-                        && _downloadJobRetryCounts[bookId] < 3)
+                        && _downloadJobRetryCounts[bookId] < MAX_DOWNLOADJOBRETRY)
                     {
                         Application.Current.Properties["IsSessionTimeout"] = "0";
                         bookObject.DownloadProgress = 0;

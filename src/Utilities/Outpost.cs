@@ -137,8 +137,7 @@ namespace Zalrazo.Utilities
         private bool DeviceIdMatched(Account account)
         {
             var uuid = GetUUID(account.MachineGuid);
-            var accountMachineGuid = account.MachineGuid;
-            var matched = uuid == accountMachineGuid;
+            var matched = uuid == account.MachineGuid;
             if (!matched) ClearDatabase();
             return matched;
         }
@@ -191,10 +190,10 @@ namespace Zalrazo.Utilities
             };
             Log.Instance.Info("Begin attempting to login.");
 
-            System.Net.Cookie _cookie;
-            string json = Web.Login(_client, url, values, cookies, out _cookie);
+            System.Net.Cookie webCookie;
+            string json = Web.Login(_client, url, values, cookies, out webCookie);
 
-            if (_cookie == null)
+            if (webCookie == null)
             {
                 cookie = null;
             }
@@ -202,10 +201,10 @@ namespace Zalrazo.Utilities
             {
                 cookie = new CefSharp.Cookie()
                 {
-                    Name = _cookie.Name,
-                    Value = _cookie.Value,
-                    Path = _cookie.Path,
-                    Expires = _cookie.Expires
+                    Name = webCookie.Name,
+                    Value = webCookie.Value,
+                    Path = webCookie.Path,
+                    Expires = webCookie.Expires
                 };
                 this._cookie = cookie;
             }
@@ -278,7 +277,7 @@ namespace Zalrazo.Utilities
                                 var zipPath = update.Item3;
                                 var extractPath = update.Item4;
 
-                                var db2 = db.PackageLibraries.Where(p => p.PackageName == packageLibrary.PackageName).FirstOrDefault();
+                                var packageInDb = db.PackageLibraries.Where(p => p.PackageName == packageLibrary.PackageName).FirstOrDefault();
 
                                 var unzipSuccessful = ExtractPackage(extractPath, zipPath, true, false, deleteExtractPath);
                                 if (!unzipSuccessful)
@@ -288,8 +287,8 @@ namespace Zalrazo.Utilities
                                 }
                                 else
                                 {
-                                    db2.Version = version.ToString(System.Globalization.CultureInfo.InvariantCulture);
-                                    db.Entry(db2).State = System.Data.Entity.EntityState.Modified;
+                                    packageInDb.Version = version.ToString(System.Globalization.CultureInfo.InvariantCulture);
+                                    db.Entry(packageInDb).State = System.Data.Entity.EntityState.Modified;
                                 }
                             }
 
@@ -306,9 +305,7 @@ namespace Zalrazo.Utilities
 
         public bool SynchVersionsAndFiles(bool deleteExtractPath = true)
         {
-            var result = SynchVersions() && SynchFiles(deleteExtractPath);
-
-            return result;
+            return SynchVersions() && SynchFiles(deleteExtractPath);
         }
 
         public bool SynchVersions()
@@ -427,9 +424,7 @@ namespace Zalrazo.Utilities
 
                 Log.Instance.Info("Begin checking an account is already exists with UUID: " + localUUID);
                 string result = Web.Post(_client, request);
-                var isExists = result == "1";
-
-                return isExists;
+                return result == "1";
             }
             catch (Exception ex)
             {
@@ -457,9 +452,7 @@ namespace Zalrazo.Utilities
                 request.Content = new FormUrlEncodedContent(valuesDict);
 
                 Log.Instance.Info("Begin registering a new user account.");
-                string result = Web.Post(_client, request);
-
-                return result;
+                return Web.Post(_client, request);
             }
             catch (Exception ex)
             {
@@ -475,13 +468,11 @@ namespace Zalrazo.Utilities
                 RegistryKey key, sub;
                 key = Registry.CurrentUser;
                 sub = key.OpenSubKey("SOFTWARE").OpenSubKey("Zalrazo");
-                var result = sub == null || overrideIsNew ? CreateUUID(machineGuid) : sub.GetValue("UUID").ToString();
-                return result;
+                return sub == null || overrideIsNew ? CreateUUID(machineGuid) : sub.GetValue("UUID").ToString();
             }
             catch (Exception ex)
             {
-                var result = CreateUUID(machineGuid);
-                return result;
+                return CreateUUID(machineGuid);
             }
         }
 
@@ -548,9 +539,7 @@ namespace Zalrazo.Utilities
             }
             catch (Exception ex)
             {
-                var guid = System.Guid.NewGuid().ToString();
-                var guidStr = guid.Replace("-", "");
-                return guidStr;
+                return System.Guid.NewGuid().ToString().Replace("-", "");
             }
         }
 
@@ -570,10 +559,10 @@ namespace Zalrazo.Utilities
                 if (!extractPath.StartsWith(@"\\"))
                     extractPath = @"\\?\" + extractPath;
 
-                using (var zip1 = ZipFile.Read(zipPath))
+                using (var zip = ZipFile.Read(zipPath))
                 {
                     if (!string.IsNullOrEmpty(password))
-                        zip1.Password = password;
+                        zip.Password = password;
 
                     if (isBook)
                     {
@@ -588,19 +577,19 @@ namespace Zalrazo.Utilities
                             if (ct != null)
                             {
                                 _ct = ct;
-                                zip1.ExtractProgress += new EventHandler<ExtractProgressEventArgs>(Zip1_ExtractProgress1);
+                                zip.ExtractProgress += new EventHandler<ExtractProgressEventArgs>(Zip_ExtractProgressCancellable);
                             }
                             else
-                                zip1.ExtractProgress += new EventHandler<ExtractProgressEventArgs>(Zip1_ExtractProgress);
+                                zip.ExtractProgress += new EventHandler<ExtractProgressEventArgs>(Zip_ExtractProgress);
                         }
 
-                        zip1.ZipErrorAction = ZipErrorAction.Throw;
+                        zip.ZipErrorAction = ZipErrorAction.Throw;
 
-                        zip1.ExtractAll(extractPath, ExtractExistingFileAction.OverwriteSilently);
+                        zip.ExtractAll(extractPath, ExtractExistingFileAction.OverwriteSilently);
                     }
                     else
                     {
-                        foreach (var entry in zip1)
+                        foreach (var entry in zip)
                         {
                             entry.Extract(extractPath, ExtractExistingFileAction.OverwriteSilently);
                         }
@@ -617,7 +606,7 @@ namespace Zalrazo.Utilities
             }
         }
 
-        private void Zip1_ExtractProgress1(object sender, ExtractProgressEventArgs e)
+        private void Zip_ExtractProgressCancellable(object sender, ExtractProgressEventArgs e)
         {
             if (_ct != null && _ct.IsCancellationRequested)
             {
@@ -631,7 +620,7 @@ namespace Zalrazo.Utilities
             }
         }
 
-        private void Zip1_ExtractProgress(object sender, ExtractProgressEventArgs e)
+        private void Zip_ExtractProgress(object sender, ExtractProgressEventArgs e)
         {
             if (e.EventType == Ionic.Zip.ZipProgressEventType.Extracting_AfterExtractEntry)
             {
@@ -1163,7 +1152,7 @@ namespace Zalrazo.Utilities
 
         private static void DeleteSavedBooksNotFoundInJson(ZalrazoEntity db, List<int> bookIdsFoundInJson)
         {
-            string mybookspath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\" + Config.GetValue("AppFolderName") + "\\" + Config.GetValue("CurrentSiteName");
+            string sitePath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\" + Config.GetValue("AppFolderName") + "\\" + Config.GetValue("CurrentSiteName");
             bookIdsFoundInJson.Sort();
             List<Book> removingBooks = db.Books.Where(b => !bookIdsFoundInJson.Contains(b.BookId)).ToList<Book>();
             
@@ -1174,15 +1163,13 @@ namespace Zalrazo.Utilities
             {
                 bool deleteEbaTitle = !string.IsNullOrEmpty(book.EbaTitle);
 
-                string eba = mybookspath + "\\ebatitle\\" + book.EbaTitle;
-                var ebatitlePath = eba;
+                string ebatitlePath = sitePath + "\\ebatitle\\" + book.EbaTitle;
 
-                string image = mybookspath + "\\mybooks\\" + book.ImageUrl;
-                var coverPath = image;
+                string coverPath = sitePath + "\\mybooks\\" + book.ImageUrl;
                 var coverFileExists = File.Exists(coverPath);
 
                 if (deleteEbaTitle && Directory.Exists(ebatitlePath))
-                    Helper.DeleteDirectoriesAsync(eba, true);
+                    Helper.DeleteDirectoriesAsync(ebatitlePath, true);
 
                 if (coverFileExists)
                 {
