@@ -32,7 +32,7 @@ namespace Zalrazo
             // ends up in front.
             Topmost = false;
             Application.Current.MainWindow.Topmost = true;
-            ((MainWindow)Application.Current.MainWindow).MainWindow2();
+            ((MainWindow)Application.Current.MainWindow).InitializeMainWindow();
             ((MainWindow)Application.Current.MainWindow).CheckBookExpiry();
             _ct.Cancel();
             Log.Instance.Info("Button to cancel downloading latest app setup is clicked.");

@@ -477,7 +477,8 @@ namespace Zalrazo
             }
             catch (Exception ex)
             {
-                Log.Instance.Error(ex, $"Exception at ListBoxItem_MouseDoubleClick() of MainWindow.xaml.cs.");
+                string message = $"Exception at ListBoxItem_MouseDoubleClick() of MainWindow.xaml.cs.";
+                Log.Instance.Error(ex, message);
             }
         }
 

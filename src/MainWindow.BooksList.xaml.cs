@@ -493,10 +493,10 @@ namespace Zalrazo
 
             if (bookObject == null) return;
 
-            SetCloudIconVisibility2(bookObject, visibility);
+            SetCloudIconVisibility(bookObject, visibility);
         }
 
-        private void SetCloudIconVisibility2(BookInfoObject bookObject, Visibility visibility)
+        private void SetCloudIconVisibility(BookInfoObject bookObject, Visibility visibility)
         {
             bookObject.CloudBackVisibility = visibility;
             bookObject.CloudDoneVisibility = visibility;

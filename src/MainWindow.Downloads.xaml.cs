@@ -510,7 +510,7 @@ namespace Zalrazo
                 if (isDownloadCompleted)
                 {
                     // Force icon visible just in case the background threads can't catch
-                    SetCloudIconVisibility2(bookObject, Visibility.Visible);
+                    SetCloudIconVisibility(bookObject, Visibility.Visible);
                 }
                 else if (hasNewerVersionToDownload)
                 {
@@ -544,7 +544,7 @@ namespace Zalrazo
             }
         }
 
-        private void UpdateDisplayVer2(BookInfoObject bookObject)
+        private void UpdateDownloadedBookDisplay(BookInfoObject bookObject)
         {
             using (ZalrazoEntity db = new ZalrazoEntity(Config.GetValue("EntityName")))
             {
@@ -573,9 +573,9 @@ namespace Zalrazo
                     MyBooksList.Remove(myBooksListItem);
                 MyBooksList.Add(bookObject);
                 if (bookmarked)
-                    SetCloudIconVisibility2(bookObject, Visibility.Visible);
+                    SetCloudIconVisibility(bookObject, Visibility.Visible);
                 if (_CurrentBooksListKey == _ChaptersListKey)
-                    SetCloudIconVisibility2(bookObject, Visibility.Visible);
+                    SetCloudIconVisibility(bookObject, Visibility.Visible);
             }
         }
 
@@ -775,7 +775,7 @@ namespace Zalrazo
             {
                 // The book is moved into MyBooksList and its Bookmarked flag is cleared before the
                 // job entry is removed.
-                UpdateDisplayVer2(bookObject);
+                UpdateDownloadedBookDisplay(bookObject);
                 // isCancel is false, so the token is not cancelled and the download icon is not
                 // restored. isDownloadCompleted clears the retry count and forces the cloud icon
                 // on.

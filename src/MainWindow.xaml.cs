@@ -105,14 +105,14 @@ namespace Zalrazo
 
             Zalrazo.Utilities.NetworkStatus.AvailabilityChanged += new Utilities.NetworkStatusChangedHandler(NetworkStatus_AvailabilityChanged);
 
-            // When an application update is pending, the constructor returns before MainWindow2.
+            // When an application update is pending, the constructor returns before InitializeMainWindow.
             // No window initialization, data loading or named pipe setup happens.
             if (CheckApplicationUpdate())
                 return;
-            MainWindow2();
+            InitializeMainWindow();
         }
 
-        public void MainWindow2()
+        public void InitializeMainWindow()
         {
 
             _downloadJobs = new Dictionary<int, Tuple<BackgroundWorker, CancellationTokenSource, BookInfoObject>>();

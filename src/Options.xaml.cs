@@ -82,7 +82,8 @@ namespace Zalrazo
       }
       catch (Exception exc)
       {
-        Log.Instance.Error(exc, "Exception at SaveOptions() of Options.xaml.cs.");
+        string msg = "Exception at SaveOptions() of Options.xaml.cs.";
+        Log.Instance.Error(exc, msg);
         MessageBox.Show("Gagal menyimpan pengaturan. Coba lagi nanti.");
       }
     }

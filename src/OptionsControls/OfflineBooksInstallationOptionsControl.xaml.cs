@@ -60,7 +60,8 @@ namespace Zalrazo.OptionsControls
             }
             catch (Exception ex)
             {
-                Utilities.Log.Instance.Error(ex, "Exception at ViewFolderButton_Click() of OfflineBooksInstallationOptionsControl.cs.");
+                string message = "Exception at ViewFolderButton_Click() of OfflineBooksInstallationOptionsControl.cs.";
+                Utilities.Log.Instance.Error(ex, message);
 
                 MessageBox.Show("Failed to view folder. Please provide a valid folder path.");
             }
