@@ -653,15 +653,7 @@ namespace Zalrazo
                     }
 
                     // Book download is completed, update the database
-                    book.EbaTitle = eBaTitle;
-                    book.PreviewDir = previewDir;
-                    // version is set only by InstallBookFromLocalDrive. Leaving it at 0 keeps the
-                    // stored Version unchanged after a network download.
-                    if (version > 0) book.Version = version;
-                    book.HasNewerVersionToDownload = false;
-                    book.UpdateDate = DateTime.Now;
-                    db.Entry(book).State = EntityState.Modified;
-                    db.SaveChanges();
+                    SaveInstalledBook(db, book, eBaTitle, previewDir, version);
                 }
                 // We have downloaded the book before, check the directory
                 else
@@ -688,12 +680,7 @@ namespace Zalrazo
                             e.Result = result;
                             return;
                         }
-                        book.EbaTitle = eBaTitle;
-                        book.PreviewDir = previewDir;
-                        if (version > 0) book.Version = version;
-                        book.UpdateDate = DateTime.Now;
-                        db.Entry(book).State = EntityState.Modified;
-                        db.SaveChanges();
+                        SaveInstalledBook(db, book, eBaTitle, previewDir, version);
                     }
                 }
                 _bookUrl = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\" + appFolderName + @"\" + siteName + @"\ebatitle\" + eBaTitle + @"\" + previewDir + @"\browse.html";
@@ -701,6 +688,19 @@ namespace Zalrazo
                 // This runs on the worker thread, after the result has been set to success.
                 bookObject.DownloadProgress = 100;
             }
+        }
+
+        private static void SaveInstalledBook(ZalrazoEntity db, Book book, string eBaTitle, string previewDir, int version)
+        {
+            book.EbaTitle = eBaTitle;
+            book.PreviewDir = previewDir;
+            // version is set only by InstallBookFromLocalDrive. Leaving it at 0 keeps the
+            // stored Version unchanged after a network download.
+            if (version > 0) book.Version = version;
+            book.HasNewerVersionToDownload = false;
+            book.UpdateDate = DateTime.Now;
+            db.Entry(book).State = EntityState.Modified;
+            db.SaveChanges();
         }
 
         private void bgSwitchMode_DoWork(object sender, System.ComponentModel.DoWorkEventArgs e)
